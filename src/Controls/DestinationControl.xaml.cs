@@ -1,0 +1,27 @@
+using System.Windows;
+using System.Windows.Controls;
+using Disc2Device.Views;
+using Disc2Device.Helper;
+using WPFToolTip;
+using System.Windows.Media.Animation;
+using D2DCOM;
+using Media = Disc2Device.Resources.Controls.Media;
+using System.Media;
+using System.Windows.Threading;
+
+namespace Disc2Device.Controls
+{
+    /// <summary>
+    /// Interaction logic for DestinationControl.xaml
+    /// </summary>
+    public partial class DestinationControl : UserControl
+    {
+        /// <summary>
+        /// Only creates the markup; all behaviour of the destination view comes from its bindings.
+        /// </summary>
+        public DestinationControl()
+        {
+            InitializeComponent();
+        }
+    }
+}
