@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Collections.ObjectModel;
 using Disc2Device.Helper;
-using Nero.License;
+using Ellemex.License;
 
 namespace Disc2Device
 {

@@ -2,19 +2,14 @@ using System;
 using System.Windows.Interop;
 using Microsoft.Win32;
 using Disc2Device.Helper;
-using Nero.Framework.Policy;
-using Nero.Framework.Toolkit;
-using Nero.Framework.Toolkit.Wizard;
-using Nero.License;
-using Nero.Framework.Wpf;
+using Ellemex.Framework.Policy;
+using Ellemex.License;
+using Ellemex.Framework.Wpf;
 using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Runtime.ExceptionServices;
-using Nero.Framework.Toolkit.UpdateClient;
-using Nero.Framework.Toolkit.ImageResource;
-using Disc2Device.Helper.UpdateWizard;
 using System.Windows;
 using System.Windows.Input;
 
@@ -22,7 +17,7 @@ using System.Windows.Input;
 namespace Disc2Device
 {
     // http://msdn.microsoft.com/en-us/library/ms748948.aspx
-    public partial class App : NeroApplication
+    public partial class App : EllemexApplication
     {
         private readonly object sessionLock = new object();
         private bool _isSingleInstance = true;
@@ -33,7 +28,7 @@ namespace Disc2Device
         private bool _startupFailed = false;
 
         public App()
-            : base(new Nero11Policy(NeroAppId))
+            : base(new Ellemex11Policy(NeroAppId))
         {
             // The mutex name includes the user name, so each user can run one copy;
             // _isSingleInstance comes back false when another process already holds this name.
@@ -54,11 +49,11 @@ namespace Disc2Device
 
         public bool IsStartupAllowed { get { return _isSingleInstance; } }
 
-        public static NeroApplicationId NeroAppId
+        public static EllemexApplicationId NeroAppId
         {
             get
             {
-                return NeroApplicationId.Disc2Device;
+                return EllemexApplicationId.Disc2Device;
             }
         }
 
@@ -71,9 +66,9 @@ namespace Disc2Device
         }
 
         // For features which are not wrapped in C#, we give developer a handle to access directly.
-        public INeroApplication NeroApplication
+        public IEllemexApplication NeroApplication
         {
-            get { return GetLicenseObject<INeroApplication>("NeroApplication"); }
+            get { return GetLicenseObject<IEllemexApplication>("NeroApplication"); }
         }
 
         public IntPtr MainWindowHandle

@@ -2648,7 +2648,7 @@ namespace Disc2Device
                     {
                         D2DTarget2 target2 = new D2DTarget2()
                         {
-                            AppType = EllemexAppType.Recode,
+                            AppType = NeroAppType.Recode,
                             DisplayName = "Ellemex Recode"
                         };
 

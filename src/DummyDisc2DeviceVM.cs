@@ -2,6 +2,7 @@ namespace Disc2Device
 {
     using D2DCOM;
     using Disc2Device.Helper;
+    using Elnolin.ShadowWindow;
     using System;
     using System.Collections.ObjectModel;
     using System.Collections.Specialized;
@@ -44,7 +45,7 @@ namespace Disc2Device
         /// </summary>
         public void Initialize()
         {
-            SourceType = SourceType.AudioCd;
+            SourceType = SourceType.AudioCD;
 
             RecentDestDevices = new ObservableCollection<D2DTarget>();
             AllDestDevices = new ObservableCollection<D2DTarget>();
@@ -88,13 +89,13 @@ namespace Disc2Device
             {
                 case SourceType.Unsupported:
                     return StringLoader.LoadString("idsUnsupported");
-                case SourceType.AudioCd:
+                case SourceType.AudioCD:
                     return StringLoader.LoadString("idsAudioCD");
-                case SourceType.Dvd:
+                case SourceType.DVDVideo:
                     return StringLoader.LoadString("idsDVD");
-                case SourceType.BluRayDisc:
+                case SourceType.BDVideo:
                     return StringLoader.LoadString("idsBD");
-                case SourceType.AVCHD:
+                case SourceType.AVCHDVideo:
                     return StringLoader.LoadString("idsAVCHD");
                 default:
                     // Values without a mapping give an empty string rather than an exception.

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Disc2Device.ViewModels;
 using Disc2Device.Helper;
-using Nero.Framework.UXLibrary.Controls;
+using Ellemex.Framework.UXLibrary.Controls;
 
 namespace Disc2Device
 {

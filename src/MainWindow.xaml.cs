@@ -1,8 +1,8 @@
 using Disc2Device.Controls;
 using Disc2Device.Dialogs;
 using Disc2Device.Helper;
-using Nero.Framework.UXLibrary.Dialogs;
-using Nero.Framework.Wpf.UI;
+using Ellemex.Framework.UXLibrary.Dialogs;
+using Ellemex.Framework.Wpf.UI;
 using Elnolin.ShadowWindow;
 using System;
 using System.ComponentModel;
@@ -174,7 +174,7 @@ namespace Disc2Device
                 changeLostDiaglog.Owner = this;
                 changeLostDiaglog.ShowDialog();
 
-                if (changeLostDiaglog.DialogResultPredefined != PredefinedButtonId.Yes)
+                if (changeLostDiaglog.DialogResultPredefined != PredefinedButtonId.YesButton)
                 {
                     e.Handled = true;
                     closeWindow = false;
@@ -356,7 +356,7 @@ namespace Disc2Device
         private void _volumeDetector_VolumeArrived(object sender, VolumeDetectorEventArgs e)
         {
             // A new volume is offered as a source only while the wizard is on the welcome page.
-            if (_disc2DeviceVM.CurrentStep == WizardSteps.WelcomeWizardPage)
+            if (_disc2DeviceVM.CurrentStep == DiscToDeviceStep.WaitForSource)
             {
                 _disc2DeviceVM.NotifySourceArrival();
             }
@@ -368,7 +368,7 @@ namespace Disc2Device
             // nothing is transcoding. Dispatcher.Invoke runs the shutdown on the UI thread
             // whichever thread raises the event.
             if (_disc2DeviceVM.SourceDir != null && _disc2DeviceVM.SourceDir == e.Path &&
-                    _disc2DeviceVM.TranscodingState == TranscodingState.Idle)
+                    _disc2DeviceVM.TranscodingState == TranscodingState.Preparing)
             {
                 Dispatcher.Invoke(new Action(() =>
                 {

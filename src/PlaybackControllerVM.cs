@@ -1,7 +1,7 @@
 namespace Disc2Device {
     using D2DCOM;
     using Helper;
-    using Nero.License;
+    using Ellemex.License;
     using System;
     using System.ComponentModel;
     using System.Runtime.CompilerServices;
@@ -290,7 +290,7 @@ namespace Disc2Device {
                 // returned.
                 if (this._preview == null)
                 {
-                    using (AdvertisingSessionWrapper wrapper = new AdvertisingSessionWrapper((NeroAdverSessionMode) 1))
+                    using (AdvertisingSessionWrapper wrapper = new AdvertisingSessionWrapper((EllemexAdverSessionMode) 1))
                     {
                         this.SafeInvoke(delegate {
                             this._preview = this._sourceItem.SourceItem.GetPreview(this._previewWindow.ToInt32());

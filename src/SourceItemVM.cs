@@ -27,7 +27,7 @@ namespace Disc2Device {
 
         public event EventHandler Changed;
 
-        public static SourceItemVM Factory(D2DSourceItem item, int index)
+        public static SourceItemVM Factory(D2DSourceItem item, int index = -1)
         {
             // A null item or an unhandled type yields null. The index is passed only to the
             // aggregate view model.

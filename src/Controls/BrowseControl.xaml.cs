@@ -3,9 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using Disc2Device.Helper;
-using Disc2Device.Views;
 using D2DCOM;
-using AlphaVideoProcessorLib;
+using Elnolin.ShadowWindow;
 using System.Windows.Controls.Primitives;
 
 namespace Disc2Device.Controls

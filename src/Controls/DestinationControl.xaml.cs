@@ -1,11 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
-using Disc2Device.Views;
 using Disc2Device.Helper;
-using WPFToolTip;
 using System.Windows.Media.Animation;
-using D2DCOM;
-using Media = Disc2Device.Resources.Controls.Media;
 using System.Media;
 using System.Windows.Threading;
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Disc2Device.Views;
 using Disc2Device.Helper;
 
 namespace Disc2Device.Controls

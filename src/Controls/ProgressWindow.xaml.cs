@@ -4,7 +4,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using Disc2Device.Controls;
 using Disc2Device.Helper;
-using Nero.Framework.UXLibrary.Controls;
+using Ellemex.Framework.UXLibrary.Controls;
 using System.ComponentModel;
 
 namespace Disc2Device.Controls

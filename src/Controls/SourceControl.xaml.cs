@@ -1,12 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Disc2Device.Views;
 using Disc2Device.Helper;
-using WPFToolTip;
 using System.Windows.Media.Animation;
 using System.Windows.Input;
-using Media = Disc2Device.Resources.Controls.Media;
 using System.Windows.Media;
 using System.Globalization;
 using System.Threading;

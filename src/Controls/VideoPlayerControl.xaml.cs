@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Disc2Device.Helper;
-using DShowNET;
-using Disc2Device.Views;
 
 namespace Disc2Device.Controls
 {

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
-using Nero.License;
+using Ellemex.License;
 
 namespace Disc2Device.Helper
 {
@@ -21,8 +21,8 @@ namespace Disc2Device.Helper
         internal static bool IsDemo(this LimitationEvent limitationEvent)
         {
             // Product and feature advertising both count as demo mode.
-            return limitationEvent.adverType == AdvertisingType.NERO_PRODUCT_ADVER ||
-                   limitationEvent.adverType == AdvertisingType.NERO_FEATURE_ADVER;
+            return limitationEvent.adverType == AdvertisingType.ELLEMEX_PRODUCT_ADVER ||
+                   limitationEvent.adverType == AdvertisingType.ELLEMEX_FEATURE_ADVER;
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Disc2Device.Helper
         /// <returns>If this is an demo expired</returns>
         internal static bool IsDemoExpired(this LimitationEvent limitationEvent)
         {
-            return limitationEvent.adverType == AdvertisingType.NERO_DEMO_EXPIRED;
+            return limitationEvent.adverType == AdvertisingType.ELLEMEX_DEMO_EXPIRED;
         }
 
         /// <summary>

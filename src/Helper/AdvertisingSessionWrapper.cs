@@ -1,8 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Threading;
-using Nero.License;
-using Nfx.Policy;
+using Ellemex.License;
+using Elnolin.ShadowWindow;
 
 namespace Disc2Device.Helper
 {
@@ -14,13 +14,13 @@ namespace Disc2Device.Helper
         /// <summary>
         /// Gets mode of session
         /// </summary>
-        public NeroAdverSessionMode SessionMode { get; private set; }
+        public EllemexAdverSessionMode SessionMode { get; private set; }
 
         /// <summary>
         /// Inits new instance of the class <see cref="AdvertisingSessionWrapper"/>.
         /// </summary>
         /// <param name="sessionMode">Session mode</param>
-        public AdvertisingSessionWrapper(NeroAdverSessionMode sessionMode = NeroAdverSessionMode.NeroAdverSessionWizard)
+        public AdvertisingSessionWrapper(EllemexAdverSessionMode sessionMode = EllemexAdverSessionMode.EllemexAdverSessionWizard)
         {
             // The mode is stored before the native session is built so it is readable even if the
             // adapter constructor throws.

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Diagnostics;
 using System.Windows.Forms;
 using System.Windows;
-using Nero.License;
+using Ellemex.License;
 
 namespace Disc2Device.Helper
 {
@@ -85,7 +85,7 @@ namespace Disc2Device.Helper
                 {
                     // Both a licence limitation above zero and the machine-wide registry opt-in
                     // are needed.
-                    canCollectData = (LicenseHelper.GetLimitation(LicenseLimitationId.NERO_D2D_EXTERN_TRACK, 2) > 0) && (RegistryHelper.IsEnableUsageStatistics);
+                    canCollectData = (LicenseHelper.GetLimitation(LicenseLimitationId.ELLEMEX_D2D_EXTERN_TRACK, 2) > 0) && (RegistryHelper.IsEnableUsageStatistics);
                 }
                 return (canCollectData == true);
             }

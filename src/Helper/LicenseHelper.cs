@@ -23,7 +23,7 @@ namespace Disc2Device.Helper
                     // C# needs a ref argument to be initialized. GetApplicationState overwrites
                     // this value.
                     var limitation = EnumLicenseLimitationState._ELLS_Farbic;
-                    appLicense.GetApplicationState(App.EllemexAppId, EllemexApplicationVariant._NAV_None, ref limitation);
+                    appLicense.GetApplicationState(App.NeroAppId, EllemexApplicationVariant._NAV_None, ref limitation);
                     return limitation == EnumLicenseLimitationState._ELLS_Expired;
                 }
             }

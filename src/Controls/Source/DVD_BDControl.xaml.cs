@@ -1,7 +1,5 @@
 using Disc2Device.Controls.Destination;
-using Disc2Device.Forms;
 using Disc2Device.Helper;
-using Nero.Nfx;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -185,26 +185,26 @@ namespace Disc2Device.Controls.Destination {
 
             string appPath = string.Empty;
             bool available = false;
-            Nero.License.INeroApplication application = App.Current.NeroApplication;
+            Ellemex.License.IEllemexApplication application = App.Current.NeroApplication;
             // Tries the 2017, 2016 and 2015 application ids in that order and stops at the first
             // one that both passes the licence check and resolves to a path.
             if (application != null) {
-                available = application.CheckAndDisplayApplication(Nero.License.NeroApplicationId.Recode2017, App.Current.MainWindowHandle, null, null, Nero.License.WebLinkId.None);
+                available = application.CheckAndDisplayApplication(Disc2Device.Helper.Utils.ELLEMEX_RECODE_2017_APP_ID, App.Current.MainWindowHandle, null, null, Ellemex.License.WebLinkId.None);
                 if (available) {
-                    appPath = Disc2Device.Helper.Utils.GetNeroApplicationPath(Nero.License.NeroApplicationId.Recode2017);
+                    appPath = Disc2Device.Helper.Utils.GetEllemexApplicationPath(Disc2Device.Helper.Utils.ELLEMEX_RECODE_2017_APP_ID);
                 }
                 // An empty path means the newer id is not usable, so the next older id is tried
                 // even when its licence check passed.
                 if (string.IsNullOrEmpty(appPath)) {
-                    available = application.CheckAndDisplayApplication(Nero.License.NeroApplicationId.Recode2016, App.Current.MainWindowHandle, null, null, Nero.License.WebLinkId.None);
+                    available = application.CheckAndDisplayApplication(Disc2Device.Helper.Utils.ELLEMEX_RECODE_2016_APP_ID, App.Current.MainWindowHandle, null, null, Ellemex.License.WebLinkId.None);
                     if (available) {
-                        appPath = Disc2Device.Helper.Utils.GetNeroApplicationPath(Nero.License.NeroApplicationId.Recode2016);
+                        appPath = Disc2Device.Helper.Utils.GetEllemexApplicationPath(Disc2Device.Helper.Utils.ELLEMEX_RECODE_2016_APP_ID);
                     }
                 }
                 if (string.IsNullOrEmpty(appPath)) {
-                    available = application.CheckAndDisplayApplication(Nero.License.NeroApplicationId.Recode2015, App.Current.MainWindowHandle, null, null, Nero.License.WebLinkId.None);
+                    available = application.CheckAndDisplayApplication(Disc2Device.Helper.Utils.ELLEMEX_RECODE_2015_APP_ID, App.Current.MainWindowHandle, null, null, Ellemex.License.WebLinkId.None);
                     if (available) {
-                        appPath = Disc2Device.Helper.Utils.GetNeroApplicationPath(Nero.License.NeroApplicationId.Recode2015);
+                        appPath = Disc2Device.Helper.Utils.GetEllemexApplicationPath(Disc2Device.Helper.Utils.ELLEMEX_RECODE_2015_APP_ID);
                     }
                 }
             }
@@ -223,11 +223,11 @@ namespace Disc2Device.Controls.Destination {
             Disc2Device.Helper.GAnalyticsHelper analytics = Disc2Device.Helper.GAnalyticsHelper.Instance;
             // Source types other than AVCHD, Blu-ray and DVD-Video record only the three general
             // events below.
-            if (viewModel.SourceType == D2DCOM.SourceType.AVCHD) {
+            if (viewModel.SourceType == D2DCOM.SourceType.AVCHDVideo) {
                 analytics.TrackEvent("Level 1", "Rip from video disc", "General", "Start screen");
                 analytics.TrackEvent("Level 2", "Rip from AVCHD", "Rip from video disc", "Start screen");
             }
-            if (viewModel.SourceType == D2DCOM.SourceType.BluRay) {
+            if (viewModel.SourceType == D2DCOM.SourceType.BDVideo) {
                 analytics.TrackEvent("Level 1", "Rip from video disc", "General", "Start screen");
                 analytics.TrackEvent("Level 2", "Rip from BD", "Rip from video disc", "Start screen");
             }
@@ -305,13 +305,6 @@ namespace Disc2Device {
         SelectDestination = 1,
         [LocalizableDescription("idsSelectCntTitle")]
         SelectContent = 2,
-    }
-    internal enum TranscodingState {
-        Preparing = 0,
-        Waiting = 1,
-        Running = 2,
-        Failed = 3,
-        Finished = 4,
     }
 }
 namespace Disc2Device.Controls.Destination {

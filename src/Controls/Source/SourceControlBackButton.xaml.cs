@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using Disc2Device.Events;
 
 namespace Disc2Device.Controls.Source
 {
