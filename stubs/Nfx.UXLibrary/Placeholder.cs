@@ -1,0 +1,1 @@
+namespace Ellemex.Framework.UXLibrary.Controls { public class ToolWindow : System.Windows.Window { } }

@@ -1,0 +1,1 @@
+namespace Ellemex.Framework.Wpf { public class EllemexApplication : System.Windows.Application { } }
