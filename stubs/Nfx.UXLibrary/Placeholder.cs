@@ -1,1 +1,0 @@
-namespace Ellemex.Framework.UXLibrary.Controls { public class ToolWindow : System.Windows.Window { } }

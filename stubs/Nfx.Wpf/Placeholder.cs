@@ -1,1 +1,0 @@
-namespace Ellemex.Framework.Wpf { public class EllemexApplication : System.Windows.Application { } }
