@@ -1400,6 +1400,8 @@ namespace Disc2Device
                             }
                             else if (_advertisingSession.DisplayMessages() != Ellemex.License.DisplayMessagesResult.ExitNow || i + 1 >= TryTimes)
                             {
+                                IsWaiting = false;
+                                ReportPropertyChanged("IsWaiting");
                                 return;
                             }
                         }

@@ -222,11 +222,11 @@ namespace Disc2Device
                 _disc2DeviceVM.Settings.MainWindowSettings.MainWindowTop = Disc2DeviceMainWindow.Top;
 
                 _disc2DeviceVM.Dispose();
+
+                // Detaches the control's bindings from the disposed view model.
+                specialControl.DataContext = null;
             }
 
-            
-            // Detaches the control's bindings from the disposed view model.
-            specialControl.DataContext = null;
             _disc2DeviceVM = null;
 
             base.OnClosing(e);
@@ -440,6 +440,7 @@ namespace Disc2Device
                 {
                     // Returning 1 to QueryCancelAutoPlay cancels AutoPlay for the inserted disc
                     // while this window is in the foreground.
+                    handled = true;
                     return new IntPtr(1);
                 }
             }

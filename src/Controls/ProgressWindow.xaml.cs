@@ -96,6 +96,9 @@ namespace Disc2Device.Controls
 
             Closing += delegate(object sender, CancelEventArgs e)
             {
+                // CloseProgressWindow has let this window go; the shutdown that closes it asks nothing.
+                if (m_instance != this)
+                    return;
                 if (D2DMessageBox.ShowYesNo("idsErrCancelProcess", false, null))
                     vm.CancelTranscode();
                 else

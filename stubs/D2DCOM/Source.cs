@@ -210,7 +210,13 @@ namespace D2DCOM
                     type = SourceType.AVCHDVideo;
                     ReadClips(avchd, ".mts", parent, items);
                 }
-                else
+                // The longest title is the main movie, which the program numbers from 100.
+                TitleItem main = items.OfType<TitleItem>().Where(t => t.Length > TimeSpan.Zero).OrderByDescending(t => t.Length).FirstOrDefault();
+                if (main != null)
+                {
+                    main.SetMetadata(MetadataId.SG_ItemNumberInParent, 100);
+                }
+                if (type == SourceType.Unsupported)
                 {
                     string[] tracks = FilesWith(root, ".cda", ".wav").ToArray();
                     if (tracks.Length > 0)

@@ -108,6 +108,15 @@ namespace D2DCOM
             long done = 0, copied = 0;
             Stopwatch clock = Stopwatch.StartNew();
             long lastReport = 0;
+            try
+            {
+                // The destination is checked before any progress, so the program can still offer another one.
+                Directory.CreateDirectory(root);
+            }
+            catch (Exception e) when (IsFileError(e))
+            {
+                return ErrorCode.ErrorCode_DestinationCreateFailed;
+            }
             Report(0, total, 0, clock);
             byte[] buffer = new byte[1 << 20];
 

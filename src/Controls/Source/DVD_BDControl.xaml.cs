@@ -105,6 +105,8 @@ namespace Disc2Device.Controls.Source
             {
                 // The menu is placed relative to the clicked button because PlacementTarget is set
                 // before it opens.
+                // The languages are built anew on each read, so the menu reads them again.
+                (btn.DataContext as Disc2DeviceVM).ReportPropertyChanged("AvailableLanguages");
                 btn.ContextMenu.PlacementTarget = btn;
                 btn.ContextMenu.IsOpen = true;
             }
