@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using D2DCOM;
 using Disc2Device;
 using Disc2Device.Helper;
 using Xunit;
@@ -47,6 +48,18 @@ namespace D2D.Tests
             Assert.False(doc.SetValue("A/B", "5"));
             Assert.False(doc.SetValue("A/B", ""));
             Assert.Equal("5", doc.GetValue("A/B"));
+        }
+
+        [Fact]
+        public void ADestinationNeedsATargetAndLongDriveListsAreShortened()
+        {
+            D2DTarget folder;
+            new D2DControllerClass().CreateLocalFolderTarget("My folders", string.Empty, false, out folder);
+
+            Assert.True(TargetDeviceUtils.CheckDeviceIsEnabled(SourceType.DVDVideo, folder));
+            Assert.False(TargetDeviceUtils.CheckDeviceIsEnabled(SourceType.AudioCD, null));
+            Assert.Equal("Stick (E:...)", TargetDeviceUtils.trimmedDisplayName("Stick (E:, F:)"));
+            Assert.Equal("Stick (E:)", TargetDeviceUtils.trimmedDisplayName("Stick (E:)"));
         }
 
         [Fact]
