@@ -538,10 +538,10 @@ namespace D2DCOM
                     case 0x80: codec = "LPCM"; break;
                     case 0x81: codec = "AC3"; break;
                     case 0x82: codec = "DTS"; break;
-                    case 0x83: codec = "TrueHD"; break;
+                    case 0x83: codec = "HDA"; break; // lossless HD audio, as the program names it
                     case 0x84: codec = "EAC3"; break;
                     case 0x85:
-                    case 0x86: codec = "DTSHD"; break;
+                    case 0x86: codec = "HDAHD"; break;
                 }
                 if (codec != null)
                 {
