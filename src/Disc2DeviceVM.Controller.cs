@@ -1,6 +1,5 @@
 using System;
 using Disc2Device.Controls;
-using Disc2Device.Helper;
 using D2DCOM;
 
 namespace Disc2Device
