@@ -532,6 +532,7 @@ namespace Disc2Device
                     // Only targets that allow editing take the new path.
                     if(SelectedTargetDevice.CanEditPath)
                         SelectedTargetDevice.ParsingPath = value;
+                    ReportPropertyChanged("SelectedTargetDisplayPath");
                 }
                 catch(COMException)
                 {

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using Disc2Device.Helper;
@@ -21,14 +22,16 @@ namespace Disc2Device.Controls
 
         private void Folder_KeyDown(object sender, KeyEventArgs e)
         {
-            // Return commits by dropping focus; Escape first undoes the edit and then drops focus.
+            // Return takes the typed path and drops focus; Escape first undoes the edit and then drops focus.
             if (e.Key == Key.Return)
             {
+                DependencyProperty text = sender is TextBox ? TextBox.TextProperty : RestrictedRootPathTextBox.TextProperty;
+                BindingOperations.GetBindingExpression((DependencyObject)sender, text)?.UpdateSource();
                 Keyboard.ClearFocus();
             }
             else if (e.Key == Key.Escape)
             {
-                TextBox tb = (sender as TextBox);
+                TextBoxBase tb = (sender as TextBoxBase);
                 tb.Undo();                
                 Keyboard.ClearFocus();
             }

@@ -219,6 +219,7 @@ namespace D2DCOM
                 if (type == SourceType.Unsupported)
                 {
                     string[] tracks = FilesWith(root, ".cda", ".wav").ToArray();
+                    // Nothing to send: Unsupported with no flag.
                     if (tracks.Length > 0)
                     {
                         type = SourceType.AudioCD;
@@ -226,10 +227,6 @@ namespace D2DCOM
                         {
                             items.Add(ReadTrack(tracks[i], i + 1));
                         }
-                    }
-                    else
-                    {
-                        flags = (int)SourceFlag.SourceFlag_UnknownSource;
                     }
                 }
             }

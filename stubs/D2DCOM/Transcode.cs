@@ -108,14 +108,11 @@ namespace D2DCOM
             long done = 0, copied = 0;
             Stopwatch clock = Stopwatch.StartNew();
             long lastReport = 0;
-            try
+            // The destination is checked before any progress, so the program can still offer another one.
+            ErrorCode? refused = CheckDestination(root, items);
+            if (refused != null)
             {
-                // The destination is checked before any progress, so the program can still offer another one.
-                Directory.CreateDirectory(root);
-            }
-            catch (Exception e) when (IsFileError(e))
-            {
-                return ErrorCode.ErrorCode_DestinationCreateFailed;
+                return refused.Value;
             }
             Report(0, total, 0, clock);
             byte[] buffer = new byte[1 << 20];
@@ -138,7 +135,7 @@ namespace D2DCOM
                 }
                 catch (Exception e) when (IsFileError(e))
                 {
-                    return IsDiskFull(e) ? ErrorCode.ErrorCode_NoEnoughSpace : ErrorCode.ErrorCode_DestinationCreateFailed;
+                    return IsDiskFull(e) ? ErrorCode.ErrorCode_NoEnoughSpace : ErrorCode.ErrorCode_TargetCapacityExceeded;
                 }
 
                 ErrorCode? stop = null;
@@ -251,6 +248,29 @@ namespace D2DCOM
             {
                 // The program lists the failed items for this code (see FailedSourceItems).
                 return _failed.Count > 0 ? ErrorCode.ErrorCode_LicenseSystemFailed : ErrorCode.ErrorCode_NoError;
+            }
+        }
+
+        /// <summary>
+        /// Makes the root and the items' folders and a file in each: no permission → CopyProtected,
+        /// any other failure → TargetCapacityExceeded; null when all can be written.
+        /// </summary>
+        private static ErrorCode? CheckDestination(string root, List<ItemBase> items)
+        {
+            try
+            {
+                var folders = new[] { root }.Concat(items.Where(i => i.Files.Count > 0).Select(i => Path.GetDirectoryName(Destination(root, i))));
+                foreach (string folder in folders.Distinct(StringComparer.OrdinalIgnoreCase))
+                {
+                    Directory.CreateDirectory(folder);
+                    string probe = Path.Combine(folder, Path.GetRandomFileName());
+                    using (new FileStream(probe, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose)) { }
+                }
+                return null;
+            }
+            catch (Exception e) when (IsFileError(e))
+            {
+                return e is UnauthorizedAccessException ? ErrorCode.ErrorCode_CopyProtected : ErrorCode.ErrorCode_TargetCapacityExceeded;
             }
         }
 

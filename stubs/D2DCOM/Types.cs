@@ -72,12 +72,14 @@ namespace D2DCOM
         ErrorCode_StartingBDVideoConversionFailed = 2,
         /// <summary>Raised at the end of a send when items could not be read (see FailedSourceItems).</summary>
         ErrorCode_LicenseSystemFailed = 3,
+        /// <summary>The destination can't be written for want of permission (found before any progress).</summary>
         ErrorCode_CopyProtected = 4,
         ErrorCode_InvalidVideoDisc = 5,
+        /// <summary>The program's own code for a typed folder; the engine does not raise it.</summary>
         ErrorCode_DestinationCreateFailed = 6,
         ErrorCode_NoEnoughSpace = 7,
         ErrorCode_NoSpaceForPreConverting = 8,
-        /// <summary>Writing to the destination failed for another reason than a full disk.</summary>
+        /// <summary>The destination can't be written, or writing failed, for another reason than permission or a full disk.</summary>
         ErrorCode_TargetCapacityExceeded = 9,
     }
 

@@ -416,7 +416,7 @@ namespace Disc2Device.Controls.Source
             {
                 item.Focus();
                 Keyboard.Focus(item);
-                listViewControl.SelectedItem = item;
+                listViewControl.SelectedItem = listViewControl.ItemContainerGenerator.ItemFromContainer(item);
             }
         }
 
