@@ -31,15 +31,16 @@ namespace Disc2Device
             Duration = Infra.SafeCOMCall(TimeSpan.Zero,
                 () =>
                 {
-                    double seconds = 0;
+                    double frames = 0;
                     D2DCOM.ID2DVideoSourceItem video = GetVideoStreams().FirstOrDefault();
                     if (video != null)
                     {
-                        // The SG_FrameCount value is divided by 1000 and rounded to give whole
-                        // seconds; a value that does not parse gives TimeSpan.Zero.
-                        if (double.TryParse(video.GetMetadata(D2DCOM.MetadataId.SG_FrameCount).ToString(), out seconds))
+                        // SG_FrameCount frames at SG_FrameRate frames per second, rounded to whole
+                        // seconds; a count that does not parse or no rate gives TimeSpan.Zero.
+                        double framerate = Convert.ToDouble(video.GetMetadata(D2DCOM.MetadataId.SG_FrameRate));
+                        if (double.TryParse(video.GetMetadata(D2DCOM.MetadataId.SG_FrameCount).ToString(), out frames) && framerate > 0)
                         { 
-                            return TimeSpan.FromSeconds(Math.Round(seconds / 1000d)); 
+                            return TimeSpan.FromSeconds(Math.Round(frames / framerate)); 
                         }
                     }
                     return TimeSpan.Zero;

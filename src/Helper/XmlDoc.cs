@@ -25,6 +25,7 @@ namespace Disc2Device.Helper
         public XmlDoc(XElement xElement)
         {
             Xml = xElement;
+            Namespace = Xml.GetDefaultNamespace();
         }
         
         /// <summary>
@@ -107,7 +108,7 @@ namespace Disc2Device.Helper
                 yield break;
             }
 
-            foreach (XElement e in elem.Elements(elementName))
+            foreach (XElement e in elem.Elements(Namespace + elementName))
             {
                 yield return e;
             }

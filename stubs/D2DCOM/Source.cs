@@ -165,8 +165,9 @@ namespace D2DCOM
         {
             get
             {
-                object ms = Video.GetMetadata(MetadataId.SG_FrameCount);
-                return ms == null ? TimeSpan.Zero : TimeSpan.FromMilliseconds(Convert.ToDouble(ms));
+                object frames = Video.GetMetadata(MetadataId.SG_FrameCount);
+                object rate = Video.GetMetadata(MetadataId.SG_FrameRate);
+                return frames == null || rate == null ? TimeSpan.Zero : TimeSpan.FromSeconds(Convert.ToDouble(frames) / Convert.ToDouble(rate));
             }
         }
 
@@ -395,7 +396,8 @@ namespace D2DCOM
             }
             video.SetMetadata(MetadataId.SG_SourceWidth, new[] { 720, 704, 352, 352 }[size]);
             video.SetMetadata(MetadataId.SG_SourceHeight, (pal ? 576 : 480) / (size == 3 ? 2 : 1));
-            video.SetMetadata(MetadataId.SG_FrameRate, pal ? 25.0 : 30000 / 1001.0);
+            double fps = pal ? 25.0 : 30000 / 1001.0;
+            video.SetMetadata(MetadataId.SG_FrameRate, fps);
 
             int audioCount = Math.Min(BE16(b, 0x202), 8);
             for (int i = 0; i < audioCount; i++)
@@ -431,7 +433,7 @@ namespace D2DCOM
             }
             if (longest > 0)
             {
-                video.SetMetadata(MetadataId.SG_FrameCount, longest);
+                video.SetMetadata(MetadataId.SG_FrameCount, (long)Math.Round(longest * fps / 1000));
             }
         }
 
@@ -489,11 +491,6 @@ namespace D2DCOM
                     p += 14;
                 }
             }
-            if (ticks > 0)
-            {
-                video.SetMetadata(MetadataId.SG_FrameCount, ticks / 45);
-            }
-
             p = (int)BE32(b, 12) + 5;
             if (b[p++] == 0)
             {
@@ -525,6 +522,7 @@ namespace D2DCOM
                     if (fps > 0)
                     {
                         video.SetMetadata(MetadataId.SG_FrameRate, fps);
+                        video.SetMetadata(MetadataId.SG_FrameCount, (long)Math.Round(ticks * fps / 45000));
                     }
                 }
                 string codec = null;

@@ -33,7 +33,7 @@ namespace D2DCOM
     public enum MetadataId
     {
         SG_Title = 1,
-        /// <summary>Length of the video stream in milliseconds.</summary>
+        /// <summary>Number of frames of the video stream; with SG_FrameRate it gives the length.</summary>
         SG_FrameCount = 2,
         SG_FrameRate = 3,
         SG_SourceWidth = 4,

@@ -44,10 +44,14 @@ namespace D2D.Tests
             Assert.Null(doc.GetElement("A/C/B"));
             Assert.Empty(doc.GetElements("X"));
             Assert.Equal(2, System.Linq.Enumerable.Count(doc.GetElements("A")));
+            Assert.Equal(2, System.Linq.Enumerable.Count(doc.GetElements("A", "B")));
             Assert.True(doc.SetValue("A/B", "5"));
             Assert.False(doc.SetValue("A/B", "5"));
             Assert.False(doc.SetValue("A/B", ""));
             Assert.Equal("5", doc.GetValue("A/B"));
+
+            // A wrapper made from an element walks the element's own namespace too.
+            Assert.Equal("5", new XmlDoc(doc.Xml).GetValue("A/B"));
         }
 
         [Fact]

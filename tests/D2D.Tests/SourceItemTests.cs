@@ -106,7 +106,7 @@ namespace D2D.Tests
         }
 
         [Fact]
-        public void QualityScalesTheTitleToTheMaximumWidthOrFitsTheSuggestedSize()
+        public void ATitleLastsItsFramesAtItsRateAndQualityScalesItToTheMaximumWidthOrTheSuggestedSize()
         {
             Directory.CreateDirectory(Path.Combine(_folder, "BDMV", "STREAM"));
             File.WriteAllBytes(Path.Combine(_folder, "BDMV", "STREAM", "00001.m2ts"), new byte[0]);
@@ -119,7 +119,11 @@ namespace D2D.Tests
             ((ID2DAggregateSourceItem)items[0]).GetVideoItem(0, out video);
             video.SetMetadata(MetadataId.SG_SourceWidth, 1920);
             video.SetMetadata(MetadataId.SG_SourceHeight, 1080);
+            video.SetMetadata(MetadataId.SG_FrameCount, 2500L);
+            video.SetMetadata(MetadataId.SG_FrameRate, 25.0);
             var title = (AggregateSourceItemVM)SourceItemVM.Factory(items[0]);
+
+            Assert.Equal(TimeSpan.FromSeconds(100), title.Duration);
 
             title.ApplyQualitySetting(new OutputQualityItem("high", 1280));
             Assert.Equal(1280, video.OutputWidth);
