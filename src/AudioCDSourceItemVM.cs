@@ -72,10 +72,10 @@ namespace Disc2Device {
                 Infra.SafeCOMCall(delegate {
                     if (value != ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata((MetadataId) 803610081).ToString()) {
                         ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).SetMetadata((MetadataId) 803610081, value);
-                        // The path is rebuilt from the raw value, not the getter, so an empty
-                        // value is used as is.
+                        // The path is rebuilt through the getter, so an empty value gets its
+                        // placeholder as in SetPath.
                         base.SourceItem.NameAndPath.Path.Clear();
-                        base.SourceItem.NameAndPath.Path.Append(value);
+                        base.SourceItem.NameAndPath.Path.Append(this.AlbumArtist);
                         base.SourceItem.NameAndPath.Path.Append(this.ParentName);
                         base.NotifyChangedEvent();
                     }

@@ -1694,7 +1694,7 @@ namespace Disc2Device
         {            
             try
             {            
-                double remainingSeconds = Convert.ToDouble(detail.EstimatedDuration);
+                double remainingSeconds = detail != null ? Convert.ToDouble(detail.EstimatedDuration) : 0;
                 Dispatcher.Invoke((Action) delegate
                 {                                       
                     ProgressBarTitle = StringLoader.LoadString("idsAppName");
@@ -1934,7 +1934,10 @@ namespace Disc2Device
 
                 default:
                     {                        
-                        Application.Current.Shutdown(1);
+                        showAction = delegate()
+                        {
+                            Application.Current.Shutdown(1);
+                        };
                         break;
                     }                
             }
@@ -2253,8 +2256,9 @@ namespace Disc2Device
             NativeMethods.CombineRgn(region, region, regionAdd, NativeMethods.CombineRgnStyles.RGN_OR);
             NativeMethods.DeleteObject(regionAdd);
 
-            NativeMethods.SetWindowRgn(windowHandle, region, 1);
-            NativeMethods.DeleteObject(region);
+            // Once set, the region belongs to the system; it is deleted here only when it was not set.
+            if (NativeMethods.SetWindowRgn(windowHandle, region, 1) == 0)
+                NativeMethods.DeleteObject(region);
         }
 
 

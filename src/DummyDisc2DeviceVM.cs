@@ -50,6 +50,7 @@ namespace Disc2Device
             RecentDestDevices = new ObservableCollection<D2DTarget>();
             AllDestDevices = new ObservableCollection<D2DTarget>();
             SourceItems = new ObservableCollection<SourceItemVM>();
+            SourceItems.CollectionChanged += AllSourceItems_CollectionChanged;
             // The step is reset here because assigning a null device below never changes the step.
             this.CurrentStep = DiscToDeviceStep.SelectDestination;
             this.SelectedTargetDevice = null;
@@ -219,7 +220,7 @@ namespace Disc2Device
 
                     ReportPropertyChanged("SelectContentForSelectedDevice");
                     ReportPropertyChanged("SelectedTargetDisplayPath");
-                    ReportPropertyChanged("SelectedTargetParsingPath");
+                    ReportPropertyChanged("SelectedTargetDevicePath");
                 }
             }
         }

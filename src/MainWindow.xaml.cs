@@ -565,9 +565,10 @@ namespace Disc2Device
                 // is no longer needed.
                 NativeMethods.DeleteObject(hSharpRgn);
 
-                NativeMethods.SetWindowRgn(hWnd, hDropShadowRgn, 1);
-
-                NativeMethods.DeleteObject(hDropShadowRgn);
+                // Once set, the region belongs to the system; it is deleted here only when it was
+                // not set.
+                if (NativeMethods.SetWindowRgn(hWnd, hDropShadowRgn, 1) == 0)
+                    NativeMethods.DeleteObject(hDropShadowRgn);
             }
             else
             {

@@ -75,9 +75,12 @@ namespace Disc2Device {
 
         private void SetPlaybackPosition()
         {
-            this.BeginSafeInvoke(delegate {
-                this.Preview.Position = this._position.Ticks;
-            });
+            if (this.IsActive)
+            {
+                this.BeginSafeInvoke(delegate {
+                    this.Preview.Position = this._position.Ticks;
+                });
+            }
         }
 
         public bool SetSourceItem(SourceItemVM sourceItem)
@@ -189,7 +192,9 @@ namespace Disc2Device {
 
         public void Stop()
         {
-            if (this.IsActive && (this._preview != null))
+            // An existing preview is stopped even when the item that replaces it has none, so
+            // IsActive may already be false here.
+            if (this._preview != null)
             {
                 // Stop runs synchronously, so the preview has stopped before IsPlaying turns false
                 // and a pending item replaces it.
@@ -205,9 +210,10 @@ namespace Disc2Device {
         {
             this.BeginSafeInvoke(delegate {
                 // Any state other than (PreviewState)0 counts as stopped, which ends playback and
-                // applies a pending item.
+                // applies a pending item. A newly applied item keeps the position it resumes from.
+                SourceItemVM polledItem = this._sourceItem;
                 this.IsPlaying = this.Preview.State == (PreviewState) 0;
-                if (!this.IsSeeking)
+                if (!this.IsSeeking && polledItem == this._sourceItem)
                 {
                     TimeSpan time = TimeSpan.FromTicks(this.Preview.Position);
                     if (time != this.Position)

@@ -106,6 +106,10 @@ namespace Disc2Device.ViewModels
                             if (null != theIcon)
                             {
                                 ImageSource image = Imaging.CreateBitmapSourceFromHIcon(theIcon.Handle, new Int32Rect(0, 0, theIcon.Width, theIcon.Height), BitmapSizeOptions.FromEmptyOptions());
+                                // Frozen, so the list on the UI thread can show an image made on a
+                                // device-change thread; the bitmap is a copy, so the icon goes.
+                                image.Freeze();
+                                theIcon.Dispose();
                                 DriveInfo.Image = image;
                             }
                         }
