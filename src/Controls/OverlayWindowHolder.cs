@@ -79,6 +79,9 @@ namespace Disc2Device.Controls
         {
             Dispatcher.BeginInvoke(new Action(() => {
                 PresentationSource source = PresentationSource.FromVisual(this);
+                // The holder may have unloaded, and let its overlay go, before this runs.
+                if (source == null || Overlay == null)
+                    return;
                 Point render = PointToScreen(new Point(0, 0));
                 Rect bounds = new Rect();
                 bounds.Height = ActualHeight * dpiY / 96;

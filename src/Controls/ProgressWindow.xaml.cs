@@ -50,10 +50,11 @@ namespace Disc2Device.Controls
                     }));
                 }
 
-                // Hiding instead of closing avoids the Closing handler, so no cancel confirmation
-                // is asked when the process ends by itself.
-                m_instance.Hide();
+                // The instance is let go before the window closes, so its Closing handler asks no
+                // cancel confirmation when the process ends by itself.
+                ProgressWindow window = m_instance;
                 m_instance = null;
+                window.Close();
             }
         }
 

@@ -78,9 +78,9 @@ namespace Disc2Device.Controls
 
             if (e.NewValue is string restrictedPath)
             {
-                rrpt._restrictedLength = restrictedPath.Length;
+                rrpt._restrictedLength = rrpt.IsRestricted ? restrictedPath.Length : 0;
 
-                if (rrpt.IsRestricted && restrictedPath.Length > 0)
+                if (rrpt.IsRestricted)
                 {
                     rrpt.SetInlineText(restrictedPath, rrpt.Text);
                 }
@@ -97,6 +97,8 @@ namespace Disc2Device.Controls
 
             if ((bool)e.NewValue != (bool)e.OldValue)
             {
+                // Nothing is protected unless the box is restricted.
+                rrpt._restrictedLength = (bool)e.NewValue && rrpt.RestrictedPath != null ? rrpt.RestrictedPath.Length : 0;
                 rrpt.SetInlineText(rrpt.RestrictedPath, rrpt.Text);
             }
         }
@@ -154,10 +156,11 @@ namespace Disc2Device.Controls
                                  e.Key == Key.Apps || e.Key == Key.Home || e.Key == Key.End || e.Key == Key.Tab ||
                                  e.Key == Key.Return || e.Key == Key.Escape;
 
-            //Offset of the selection start from the beginning of the document
-            int indexStart = Document.ContentStart.GetOffsetToPosition(Selection.Start);
+            //Characters before the selection start; element tags are not counted
+            int indexStart = new TextRange(Document.ContentStart, Selection.Start).Text.Length;
 
-            if (!navigationKeyPressed && indexStart < _restrictedLength)
+            // Backspace at the start of the editable part would delete the last fixed character.
+            if (!navigationKeyPressed && (indexStart < _restrictedLength || (e.Key == Key.Back && indexStart == _restrictedLength && Selection.IsEmpty)))
             {
                 e.Handled = true;
             }
@@ -183,7 +186,7 @@ namespace Disc2Device.Controls
 
                 if (IsRestricted)
                 {
-                    if (text.StartsWith(RestrictedPath))
+                    if (!string.IsNullOrEmpty(RestrictedPath) && text.StartsWith(RestrictedPath))
                     {
                         text = text.Remove(0, RestrictedPath.Length);
                     }

@@ -19,14 +19,15 @@ namespace Disc2Device.Controls
 
         /// <summary>
         /// Unloading releases the shared player window: it is hidden and the view model reference
-        /// cleared, so a later Loaded sees null unless something sets it again.
+        /// cleared, so a later Loaded, and the Unloaded after it, see null unless something sets it
+        /// again.
         /// </summary>
         void VideoPlayerControl_Unloaded(object sender, RoutedEventArgs e)
         {
             if (DataContext is Disc2DeviceVM)
             {
                 Disc2DeviceVM vm = DataContext as Disc2DeviceVM;
-                vm.PlayerWindow.Hide();
+                vm.PlayerWindow?.Hide();
                 vm.PlayerWindow = null;
             }
         }

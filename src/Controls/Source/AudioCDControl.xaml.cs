@@ -83,9 +83,9 @@ namespace Disc2Device.Controls.Source
 
         private void Title_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            // A keystroke is blocked when it is not valid in a file system name, but only once the
-            // box holds text.
-            e.Handled = !Utils.CheckValidFileSystemName(e.Text) && !String.IsNullOrEmpty((sender as TextBox).Text);
+            // A keystroke is blocked when the typed text is not valid in a file system name, as a
+            // paste is blocked for the pasted text.
+            e.Handled = !Utils.CheckValidFileSystemName(e.Text) && !String.IsNullOrEmpty(e.Text);
         }
 
         private void textBox_PreviewExecuted(object sender, ExecutedRoutedEventArgs e)
@@ -109,8 +109,8 @@ namespace Disc2Device.Controls.Source
             {
                 case "SplitterNo":
                     // The widest entry is picked by measured pixel width, not character count, and
-                    // then measured again to get its width. Expects at least one
-                    // AudioCDSourceItemVM, because First throws on an empty sequence.
+                    // then measured again to get its width. An empty list measures an empty
+                    // text.
                     formattedText = new FormattedText(
                                         source.SourceItems.Where(o => o is AudioCDSourceItemVM).
                                         OrderByDescending(o => new FormattedText((o as AudioCDSourceItemVM).ItemNo.ToString(),
@@ -118,7 +118,7 @@ namespace Disc2Device.Controls.Source
                                             new Typeface(FontFamily, FontStyle, FontWeight, FontStretches.Normal),
                                             FontSize, Foreground).WidthIncludingTrailingWhitespace).
                                         Select(o => (o as AudioCDSourceItemVM).ItemNo.ToString()).
-                                        First(),
+                                        FirstOrDefault() ?? string.Empty,
                                         System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
                                         new Typeface(FontFamily, FontStyle, FontWeight, FontStretches.Normal),
                                         FontSize, Foreground);
@@ -145,7 +145,7 @@ namespace Disc2Device.Controls.Source
                                             new Typeface(FontFamily, FontStyle, FontWeight, FontStretches.Normal),
                                             FontSize, Foreground).WidthIncludingTrailingWhitespace).
                                         Select(o => (o as AudioCDSourceItemVM).Title).
-                                        First(),
+                                        FirstOrDefault() ?? string.Empty,
                                         System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
                                         new Typeface(FontFamily, FontStyle, FontWeight, FontStretches.Normal),
                                         FontSize, Foreground);
@@ -180,7 +180,7 @@ namespace Disc2Device.Controls.Source
                                             new Typeface(FontFamily, FontStyle, FontWeight, FontStretches.Normal),
                                             FontSize, Foreground).WidthIncludingTrailingWhitespace).
                                         Select(o => (o as AudioCDSourceItemVM).Artist).
-                                        First(),
+                                        FirstOrDefault() ?? string.Empty,
                                         System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
                                         new Typeface(FontFamily, FontStyle, FontWeight, FontStretches.Normal),
                                         FontSize, Foreground);

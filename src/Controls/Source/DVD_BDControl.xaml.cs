@@ -120,7 +120,7 @@ namespace Disc2Device.Controls.Source
         private void Title_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             // Setting Handled in the preview stage stops the text before the TextBox inserts it.
-            e.Handled = !Disc2Device.Helper.Utils.CheckValidFileSystemName(e.Text) && !String.IsNullOrEmpty((sender as TextBox).Text);
+            e.Handled = !Disc2Device.Helper.Utils.CheckValidFileSystemName(e.Text) && !String.IsNullOrEmpty(e.Text);
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace Disc2Device.Controls.Source
                                             FontSize,
                                             Foreground);
                         return ft.WidthIncludingTrailingWhitespace;
-                    }).Select(o => (o as AggregateSourceItemVM).Title).First();
+                    }).Select(o => (o as AggregateSourceItemVM).Title).FirstOrDefault() ?? string.Empty;
 
                     ft1 = new FormattedText(largerStr,
                                         CultureInfo.CurrentUICulture,
@@ -195,7 +195,7 @@ namespace Disc2Device.Controls.Source
                                             FontSize,
                                             Foreground);
                         return ft.WidthIncludingTrailingWhitespace;
-                    }).Select(o => (o as AggregateSourceItemVM).Duration.ToString()).First();
+                    }).Select(o => (o as AggregateSourceItemVM).Duration.ToString()).FirstOrDefault() ?? string.Empty;
 
                     ft1 = new FormattedText(largerStr,
                                         CultureInfo.CurrentUICulture,

@@ -43,8 +43,10 @@ namespace Disc2Device.Controls.Source {
         }
 
         private void OnDragCompleted(System.Windows.Controls.Primitives.DragCompletedEventArgs sender) {
-            // Restores the saved limit; this relies on a matching drag start having set row2
-            // first.
+            // Restores the saved limit; a drag that started outside a Grid set no row2 and no cap.
+            if (row2 == null) {
+                return;
+            }
             row2.MaxHeight = savedMaxLength;
             row2 = null;
         }
