@@ -25,22 +25,23 @@ namespace Disc2Device.Helper
 
             if (width < collection[columnNo].ActualWidth - collection[columnNo].MinWidth)
             {
-                collection[columnNo].Width = new GridLength(Math.Ceiling(collection[columnNo].Width.Value - widthToRemove), GridUnitType.Star);
-                collection[adjustedColumnNo].Width = new GridLength(Math.Ceiling(collection[adjustedColumnNo].Width.Value + widthToRemove), GridUnitType.Star);
+                collection[columnNo].Width = new GridLength(collection[columnNo].Width.Value - widthToRemove, GridUnitType.Star);
+                collection[adjustedColumnNo].Width = new GridLength(collection[adjustedColumnNo].Width.Value + widthToRemove, GridUnitType.Star);
             }
             else
             {
                 double widthToAdd = collection[columnNo].Width.Value;
-                collection[columnNo].Width = new GridLength(Math.Ceiling(collection[columnNo].MinWidth * collection[columnNo].Width.Value / collection[columnNo].ActualWidth), GridUnitType.Star);
+                collection[columnNo].Width = new GridLength(collection[columnNo].MinWidth * collection[columnNo].Width.Value / collection[columnNo].ActualWidth, GridUnitType.Star);
                 // The adjusted column gains exactly the star units columnNo just lost.
-                collection[adjustedColumnNo].Width = new GridLength(Math.Ceiling(collection[adjustedColumnNo].Width.Value + widthToAdd - collection[columnNo].Width.Value), GridUnitType.Star);
+                collection[adjustedColumnNo].Width = new GridLength(collection[adjustedColumnNo].Width.Value + widthToAdd - collection[columnNo].Width.Value, GridUnitType.Star);
 
                 try
                 {
                     // ActualWidth only changes on the next layout pass, so it still holds the
-                    // widths from before this call. First throws InvalidOperationException when no
-                    // column has slack, and the catch below ends the recursion.
-                    ColumnDefinition column = collection.Where(col => col != collection[adjustedColumnNo] && col.ActualWidth - col.MinWidth > 0).OrderByDescending(col => col.ActualWidth - col.MinWidth).Select(col => col).First();
+                    // widths from before this call, and columnNo, just cut to MinWidth, is left out.
+                    // First throws InvalidOperationException when no column has slack, and the
+                    // catch below ends the recursion.
+                    ColumnDefinition column = collection.Where(col => col != collection[adjustedColumnNo] && col != collection[columnNo] && col.ActualWidth - col.MinWidth > 0).OrderByDescending(col => col.ActualWidth - col.MinWidth).Select(col => col).First();
                     if (column != null)
                         recalculateWidthOfOtherColumns(collection, width - (collection[columnNo].ActualWidth - collection[columnNo].MinWidth), adjustedColumnNo, collection.IndexOf(column));
                 }
@@ -66,8 +67,8 @@ namespace Disc2Device.Helper
 
                 // This must run before columnNo is reassigned, because it reads that column's old
                 // star value.
-                collection[columnNo + 1].Width = new GridLength(Math.Ceiling(collection[columnNo + 1].Width.Value + (collection[columnNo].Width.Value - width) - 3), GridUnitType.Star);
-                collection[columnNo].Width = new GridLength(Math.Ceiling(width), GridUnitType.Star);
+                collection[columnNo + 1].Width = new GridLength(collection[columnNo + 1].Width.Value + (collection[columnNo].Width.Value - width), GridUnitType.Star);
+                collection[columnNo].Width = new GridLength(width, GridUnitType.Star);
             }
             else
             {

@@ -116,17 +116,18 @@ namespace Disc2Device.Helper
         /// </summary>
         public void WriteLine(string message, bool flushImmediately = true)
         {
-            if (_textStream == null)
-            {
-                if (!StartLogging(Environment.CommandLine))
-                {
-                    return;
-                }
-            }
-
-            // Serializes writes from several threads onto the one StreamWriter.
+            // Serializes the first open and the writes from several threads onto the one
+            // StreamWriter.
             lock (lockObj)
             {
+                if (_textStream == null)
+                {
+                    if (!StartLogging(Environment.CommandLine))
+                    {
+                        return;
+                    }
+                }
+
                 _textStream.WriteLine(String.Format("{0} {1}", DateTime.Now, message));
                 if (flushImmediately)
                 {
