@@ -130,4 +130,6 @@ namespace Disc2Device.Helper
         public string Path { get; private set; }
     }
 
+    public delegate void VolumeDetectorEventHandler(object sender, VolumeDetectorEventArgs e);
+
 }

@@ -1,61 +1,12 @@
-namespace Disc2Device.Controls.Source {
-    public class FixedGridSplitter : System.Windows.Controls.GridSplitter {
-        private System.Windows.Controls.RowDefinition row2;
-        private double savedMaxLength = 0;
-
-        static FixedGridSplitter() {
-            // Creating a GridSplitter first makes sure the base class's static setup has run
-            // before the class handlers below are registered.
-            new System.Windows.Controls.GridSplitter();
-            System.Windows.EventManager.RegisterClassHandler(typeof(FixedGridSplitter), System.Windows.Controls.Primitives.Thumb.DragCompletedEvent, new System.Windows.Controls.Primitives.DragCompletedEventHandler(OnDragCompleted));
-            System.Windows.EventManager.RegisterClassHandler(typeof(FixedGridSplitter), System.Windows.Controls.Primitives.Thumb.DragStartedEvent, new System.Windows.Controls.Primitives.DragStartedEventHandler(OnDragStarted));
-        }
-
-        private static void OnDragStarted(object sender, System.Windows.Controls.Primitives.DragStartedEventArgs e) {
-            ((FixedGridSplitter)sender).OnDragStarted(e);
-        }
-
-        private static void OnDragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e) {
-            ((FixedGridSplitter)sender).OnDragCompleted(e);
-        }
-
-        /// <summary>
-        /// Takes effect only when the splitter is a direct child of a Grid; otherwise the drag runs
-        /// without a cap.
-        /// </summary>
-        private void OnDragStarted(System.Windows.Controls.Primitives.DragStartedEventArgs sender) {
-            System.Windows.Controls.Grid grid = this.Parent as System.Windows.Controls.Grid;
-            if (grid == null) {
-                return;
-            }
-            int splitterRow = (int)this.GetValue(System.Windows.Controls.Grid.RowProperty);
-            // Assumes the splitter sits between two rows; a splitter in the first or last row
-            // makes these indexes fall outside RowDefinitions.
-            System.Windows.Controls.RowDefinition row1 = grid.RowDefinitions[splitterRow - 1];
-            row2 = grid.RowDefinitions[splitterRow + 1];
-            // Keeps the lower row's own MaxHeight so the drag-only cap can be undone when the drag
-            // completes.
-            savedMaxLength = row2.MaxHeight;
-            // Caps the lower row so that the upper row can shrink no further than its MinHeight:
-            // with rows of 200 and 100 and a MinHeight of 50, the lower row may grow to 250.
-            double maxHeight = row1.ActualHeight + row2.ActualHeight - row1.MinHeight;
-            row2.MaxHeight = maxHeight;
-        }
-
-        private void OnDragCompleted(System.Windows.Controls.Primitives.DragCompletedEventArgs sender) {
-            // Restores the saved limit; a drag that started outside a Grid set no row2 and no cap.
-            if (row2 == null) {
-                return;
-            }
-            row2.MaxHeight = savedMaxLength;
-            row2 = null;
-        }
-    }
-}
 namespace Disc2Device.Controls.Destination {
     public class D2DTarget2 {
         public string DisplayName { get; set; }
         public NeroAppType AppType { get; set; }
+    }
+
+    public enum NeroAppType {
+        Recode = 0,
+        Other = 1,
     }
 
     public partial class AllDestDevices : System.Windows.Controls.UserControl {
@@ -244,83 +195,4 @@ namespace Disc2Device.Controls.Destination {
             CreateInfoAndLaunch(appPath, viewModel.SourceType, viewModel.SourceDir);
         }
     }
-
-    public partial class RecentDestDevices : System.Windows.Controls.UserControl {
-        public RecentDestDevices() {
-            InitializeComponent();
-        }
-
-        private void RecentDestDeviceList_KeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
-            if (e.Key == System.Windows.Input.Key.Return) {
-                Disc2DeviceVM viewModel = this.DataContext as Disc2DeviceVM;
-                viewModel.SelectedTargetDevice = RecentDestDeviceList.SelectedItem as D2DCOM.D2DTarget;
-                // Choosing from the recent list clears the selection in the full list, mirroring
-                // the full-list control.
-                viewModel.SelectedDeviceIndex = -1;
-                viewModel.ReportPropertyChanged("SelectedDeviceIndex");
-            }
-        }
-
-        private void RecentDestDeviceList_Loaded(object sender, System.Windows.RoutedEventArgs e) {
-            System.Windows.Input.FocusManager.SetFocusedElement(this, RecentDestDeviceList);
-        }
-
-        private void RecentDestDeviceList_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e) {
-            if (System.Windows.Controls.ItemsControl.ContainerFromElement(RecentDestDeviceList, e.OriginalSource as System.Windows.DependencyObject) is System.Windows.Controls.ListBoxItem) {
-                Disc2DeviceVM viewModel = this.DataContext as Disc2DeviceVM;
-                viewModel.SelectedTargetDevice = RecentDestDeviceList.SelectedItem as D2DCOM.D2DTarget;
-                viewModel.SelectedDeviceIndex = -1;
-                viewModel.ReportPropertyChanged("SelectedDeviceIndex");
-            }
-        }
-
-        private void RecentDestDeviceList_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e) {
-            System.Windows.Controls.ListBoxItem item = System.Windows.Controls.ItemsControl.ContainerFromElement(RecentDestDeviceList, e.OriginalSource as System.Windows.DependencyObject) as System.Windows.Controls.ListBoxItem;
-            if (item == null) {
-                return;
-            }
-            System.Windows.Point position = System.Windows.Input.Mouse.GetPosition(item);
-            System.Drawing.Point mousePoint = new System.Drawing.Point((int)position.X, (int)position.Y);
-            System.Drawing.Rectangle itemBounds = new System.Drawing.Rectangle(0, 0, (int)item.ActualWidth, (int)item.ActualHeight);
-            if (itemBounds.Contains(mousePoint)) {
-                RecentDestDeviceList.SelectedItem = item.Content;
-                (this.DataContext as Disc2DeviceVM).SelectedDeviceIndex = -1;
-                (this.DataContext as Disc2DeviceVM).ReportPropertyChanged("SelectedDeviceIndex");
-            }
-        }
-    }
-}
-namespace BraroTix {
-    public static class Version {
-        public const int Major = 18;
-        public const int Minor = 0;
-        public const int Branch = 1;
-        public const int Build = 12;
-        public const string VersionString = "18.0.1.12";
-    }
-}
-namespace Disc2Device {
-    public enum DiscToDeviceStep {
-        [Excluded]
-        WaitForSource = 0,
-        [LocalizableDescription("idsSelectDestTitle")]
-        SelectDestination = 1,
-        [LocalizableDescription("idsSelectCntTitle")]
-        SelectContent = 2,
-    }
-}
-namespace Disc2Device.Controls.Destination {
-    public enum NeroAppType {
-        Recode = 0,
-        Other = 1,
-    }
-}
-namespace Disc2Device.Converters {
-    public enum TimeSpanMode {
-        Minutes = 0,
-        Hours = 1,
-    }
-}
-namespace Disc2Device.Helper {
-    public delegate void VolumeDetectorEventHandler(object sender, VolumeDetectorEventArgs e);
 }
