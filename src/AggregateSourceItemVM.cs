@@ -130,7 +130,7 @@ namespace Disc2Device
         /// </summary>
         void UpdateTitleAndFileName(int index)
         {
-            if (isTitleChangedbyUser)
+            if (isTitleChangedByUser)
                 return;            
             SourceItem.NameAndPath.Path.Clear();
             SourceItem.NameAndPath.Path.Append(ParentName);
@@ -289,7 +289,7 @@ namespace Disc2Device
             for (uint i = 0; i < count; ++i)
             {
                 D2DCOM.ID2DAudioSourceItem audio;
-                AggregateSourceItem.GetAudioItem((uint)i, out audio);
+                AggregateSourceItem.GetAudioItem(i, out audio);
                 yield return audio;
             }
         }
@@ -301,14 +301,14 @@ namespace Disc2Device
             for (uint i = 0; i < count; ++i)
             {
                 D2DCOM.ID2DVideoSourceItem video;
-                AggregateSourceItem.GetVideoItem((uint)i, out video);
+                AggregateSourceItem.GetVideoItem(i, out video);
                 yield return video;
             }
         }
         #endregion iterator
 
         #region member
-        private static bool isTitleChangedbyUser = false;
+        private static bool isTitleChangedByUser = false;
         private int _index = -1;
         private ObservableCollection<AudioSourceItemVM> listHDAudioTracks = new ObservableCollection<AudioSourceItemVM>();
         private ObservableCollection<AudioSourceItemVM> listUnknowAudioTracks = new ObservableCollection<AudioSourceItemVM>();
@@ -407,7 +407,7 @@ namespace Disc2Device
                         {
                             SourceItem.NameAndPath.Name = value;
                             (SourceItem as D2DCOM.ID2DAggregateSourceItem).SetMetadata(D2DCOM.MetadataId.SG_Title, value);
-                            isTitleChangedbyUser = true;
+                            isTitleChangedByUser = true;
                             NotifyChangedEvent();
                         }
                     }

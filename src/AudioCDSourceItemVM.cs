@@ -13,22 +13,22 @@ namespace Disc2Device {
         }
 
         public AudioCDSourceItemVM(D2DSourceItem sourceItem) : base(sourceItem) {
-            // Only items of type 2 are accepted, the same type Factory sends here.
-            if ((sourceItem == null) || (sourceItem.ItemType != (SourceItemType) 2)) {
+            // Only audio track items are accepted, the same type Factory sends here.
+            if ((sourceItem == null) || (sourceItem.ItemType != SourceItemType.AudioTrack)) {
                 throw new ArgumentException();
             }
             // The value is read as a string and taken as seconds, so "215" gives 00:03:35. A
             // missing or non-numeric value leaves TimeSpan.Zero.
-            base.Duration = Infra.SafeCOMCall<TimeSpan>(TimeSpan.Zero, () => TimeSpan.FromSeconds(Convert.ToDouble(((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata((MetadataId) 2046401074).ToString())));
+            base.Duration = Infra.SafeCOMCall<TimeSpan>(TimeSpan.Zero, () => TimeSpan.FromSeconds(Convert.ToDouble((base.SourceItem as ID2DAudioSourceItem).GetMetadata((MetadataId) 2046401074).ToString())));
             // Any non-null value for this id marks the track as HD-only. Its content is not
             // inspected.
             Infra.SafeCOMCall(delegate {
-                if (((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata((MetadataId) 1538429593) != null) {
+                if ((base.SourceItem as ID2DAudioSourceItem).GetMetadata(MetadataId.SG_CodecAbsolute) != null) {
                     base._isOnlyHDAudio = true;
                 }
             });
             Infra.SafeCOMCall(delegate {
-                ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).Bitrate = 0xe0;
+                (base.SourceItem as ID2DAudioSourceItem).Bitrate = 0xe0;
             });
             this.UpdateMetadata();
         }
@@ -38,9 +38,9 @@ namespace Disc2Device {
                 Infra.SafeCOMCall<string>(string.Empty, delegate {
                     // A null metadata value throws on ToString and SafeCOMCall swallows it. The
                     // getter then returns an empty string, not the unknown-artist text.
-                    string str = ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata((MetadataId) 1280822963).ToString();
-                    if (!string.IsNullOrEmpty(str)) {
-                        return str;
+                    string artist = (base.SourceItem as ID2DAudioSourceItem).GetMetadata((MetadataId) 1280822963).ToString();
+                    if (!string.IsNullOrEmpty(artist)) {
+                        return artist;
                     }
                     return Helper.StringLoader.LoadString("idsUnknownArtist");
                 });
@@ -48,8 +48,8 @@ namespace Disc2Device {
                 Infra.SafeCOMCall(delegate {
                     // The value is written and Changed is raised only when it differs from the
                     // stored one. No PropertyChanged is raised here.
-                    if (value != ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata((MetadataId) 1280822963).ToString()) {
-                        ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).SetMetadata((MetadataId) 1280822963, value);
+                    if (value != (base.SourceItem as ID2DAudioSourceItem).GetMetadata((MetadataId) 1280822963).ToString()) {
+                        (base.SourceItem as ID2DAudioSourceItem).SetMetadata((MetadataId) 1280822963, value);
                         base.NotifyChangedEvent();
                     }
                 });
@@ -57,21 +57,21 @@ namespace Disc2Device {
 
         public string AlbumArtist {
             get {
-                string str = Infra.SafeCOMCall<string>(string.Empty, () => ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata((MetadataId) 803610081).ToString());
+                string albumArtist = Infra.SafeCOMCall<string>(string.Empty, () => (base.SourceItem as ID2DAudioSourceItem).GetMetadata((MetadataId) 803610081).ToString());
                 // The various-artists text applies only when the flag reads as true and no album
                 // artist is stored. Any other empty value falls back to the unknown-artist text.
-                if (Infra.SafeCOMCall<bool>(false, () => Convert.ToBoolean(((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata(unchecked((MetadataId) (-718423031))))) && string.IsNullOrEmpty(str)) {
-                    str = Helper.StringLoader.LoadString("idsVariousArtists");
+                if (Infra.SafeCOMCall<bool>(false, () => Convert.ToBoolean((base.SourceItem as ID2DAudioSourceItem).GetMetadata(unchecked((MetadataId) (-718423031))))) && string.IsNullOrEmpty(albumArtist)) {
+                    albumArtist = Helper.StringLoader.LoadString("idsVariousArtists");
                 }
-                if (string.IsNullOrEmpty(str)) {
-                    str = Helper.StringLoader.LoadString("idsUnknownArtist");
+                if (string.IsNullOrEmpty(albumArtist)) {
+                    albumArtist = Helper.StringLoader.LoadString("idsUnknownArtist");
                 }
-                return str;
+                return albumArtist;
             }
             set => 
                 Infra.SafeCOMCall(delegate {
-                    if (value != ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata((MetadataId) 803610081).ToString()) {
-                        ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).SetMetadata((MetadataId) 803610081, value);
+                    if (value != (base.SourceItem as ID2DAudioSourceItem).GetMetadata((MetadataId) 803610081).ToString()) {
+                        (base.SourceItem as ID2DAudioSourceItem).SetMetadata((MetadataId) 803610081, value);
                         // The path is rebuilt through the getter, so an empty value gets its
                         // placeholder as in SetPath.
                         base.SourceItem.NameAndPath.Path.Clear();
@@ -88,16 +88,16 @@ namespace Disc2Device {
         public override string Title {
             get => 
                 Infra.SafeCOMCall<string>(string.Empty, delegate {
-                    string str = ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata(unchecked((MetadataId) (-1973750809))).ToString();
-                    if (!string.IsNullOrEmpty(str)) {
-                        return str;
+                    string title = (base.SourceItem as ID2DAudioSourceItem).GetMetadata(unchecked((MetadataId) (-1973750809))).ToString();
+                    if (!string.IsNullOrEmpty(title)) {
+                        return title;
                     }
                     return Helper.StringLoader.LoadString("idsUnknownTitle");
                 });
             set {
                 Infra.SafeCOMCall(delegate {
-                    if (value != ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata(unchecked((MetadataId) (-1973750809))).ToString()) {
-                        ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).SetMetadata(unchecked((MetadataId) (-1973750809)), value);
+                    if (value != (base.SourceItem as ID2DAudioSourceItem).GetMetadata(unchecked((MetadataId) (-1973750809))).ToString()) {
+                        (base.SourceItem as ID2DAudioSourceItem).SetMetadata(unchecked((MetadataId) (-1973750809)), value);
                         base.NotifyChangedEvent();
                     }
                 });
@@ -110,16 +110,16 @@ namespace Disc2Device {
         public override string ParentName {
             get => 
                 Infra.SafeCOMCall<string>(string.Empty, delegate {
-                    string str = ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata(unchecked((MetadataId) (-872519401))).ToString();
-                    if (string.IsNullOrEmpty(str)) {
+                    string album = (base.SourceItem as ID2DAudioSourceItem).GetMetadata(MetadataId.MetadataId_Album).ToString();
+                    if (string.IsNullOrEmpty(album)) {
                         return Helper.StringLoader.LoadString("idsUnknownAlbum");
                     }
-                    return str;
+                    return album;
                 });
             // Writes without comparing and raises no Changed event. Only the path is refreshed.
             set => 
                 Infra.SafeCOMCall(delegate {
-                    ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).SetMetadata(unchecked((MetadataId) (-872519401)), value);
+                    (base.SourceItem as ID2DAudioSourceItem).SetMetadata(MetadataId.MetadataId_Album, value);
                     this.SetPath();
                 });
         }
@@ -132,7 +132,7 @@ namespace Disc2Device {
             this._itemNo = Infra.SafeCOMCall<int>(0, () => Convert.ToInt32(sourceItem.GetMetadata((MetadataId) 1109891994)));
             // This writes back the value just read, so the setter finds no difference and stores
             // nothing.
-            this.Artist = Infra.SafeCOMCall<string>(string.Empty, () => ((ID2DAudioSourceItem)(base.SourceItem as ID2DAudioSourceItem)).GetMetadata((MetadataId) 1280822963).ToString());
+            this.Artist = Infra.SafeCOMCall<string>(string.Empty, () => (base.SourceItem as ID2DAudioSourceItem).GetMetadata((MetadataId) 1280822963).ToString());
             base.OnPropertyChanged("ItemNo");
             base.OnPropertyChanged("Title");
             base.OnPropertyChanged("Artist");

@@ -33,11 +33,11 @@ namespace Disc2Device {
             {
                 return defaultValue;
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 if (rethrowNonComException)
                 {
-                    throw exception1;
+                    throw ex;
                 }
                 return defaultValue;
             }

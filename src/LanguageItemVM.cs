@@ -3,26 +3,24 @@ namespace Disc2Device {
     using System.Runtime.CompilerServices;
 
     public class LanguageItemVM : NotifyPropertyBase {
-        private bool? _isChecksed;
+        private bool? _isChecked;
         private LanguageSelection _handler;
 
         public LanguageItemVM(string title, bool? isChecked, LanguageSelection handler)
         {
             this.Title = title;
             this._handler = handler;
-            this._isChecksed = isChecked;
+            this._isChecked = isChecked;
         }
 
         public bool? IsChecked {
             get => 
-                this._isChecksed;
+                this._isChecked;
             set {
-                bool? nullable = value;
-                bool? nullable2 = this._isChecksed;
                 // Compares the nullable values fully, so a change between null and false counts.
-                if ((nullable.GetValueOrDefault() != nullable2.GetValueOrDefault()) || (nullable.HasValue != nullable2.HasValue))
+                if (value != this._isChecked)
                 {
-                    this._isChecksed = value;
+                    this._isChecked = value;
                     base.OnPropertyChanged("IsChecked");
                     // The handler runs only after a change, and after PropertyChanged. The
                     // constructor sets the field directly, so the handler is not called for the

@@ -37,10 +37,10 @@ namespace Disc2Device {
             }
             switch (item.ItemType)
             {
-                case (SourceItemType) 1:
+                case SourceItemType.AggregateItemType:
                     return new AggregateSourceItemVM(item, index);
 
-                case (SourceItemType) 2:
+                case SourceItemType.AudioTrack:
                     return new AudioCDSourceItemVM(item);
             }
             return null;

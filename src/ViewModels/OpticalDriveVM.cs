@@ -81,42 +81,42 @@ namespace Disc2Device.ViewModels
         private DriveInformation CreateInformationFromPath(string path)
         {
             DriveInformation result = null;
-            bool bValid = false;
+            bool isRooted = false;
             try
             {
-                bValid = Path.IsPathRooted(path);        
+                isRooted = Path.IsPathRooted(path);        
             } catch (ArgumentException)
             {}
             
-            if ((path.Length > 0) & bValid)
+            if ((path.Length > 0) & isRooted)
             {
                 try
                 {
                     // DriveInfo takes the drive letter alone; for "E:\" this is "E".
-                    DriveInfo di = new DriveInfo(path.Substring(0, 1));
-                    if (di.DriveType == DriveType.CDRom && di.IsReady)
+                    DriveInfo drive = new DriveInfo(path.Substring(0, 1));
+                    if (drive.DriveType == DriveType.CDRom && drive.IsReady)
                     {
-                        DriveInformation DriveInfo = new DriveInformation();
-                        DriveInfo.Name = di.Name;
-                        DriveInfo.Volume = di.VolumeLabel;
+                        DriveInformation information = new DriveInformation();
+                        information.Name = drive.Name;
+                        information.Volume = drive.VolumeLabel;
                         // A missing or failing icon leaves Image null; the drive is still listed.
                         try
                         {
-                            System.Drawing.Icon theIcon = ExtractIcon.GetIcon(path);
-                            if (null != theIcon)
+                            System.Drawing.Icon icon = ExtractIcon.GetIcon(path);
+                            if (null != icon)
                             {
-                                ImageSource image = Imaging.CreateBitmapSourceFromHIcon(theIcon.Handle, new Int32Rect(0, 0, theIcon.Width, theIcon.Height), BitmapSizeOptions.FromEmptyOptions());
+                                ImageSource image = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, new Int32Rect(0, 0, icon.Width, icon.Height), BitmapSizeOptions.FromEmptyOptions());
                                 // Frozen, so the list on the UI thread can show an image made on a
                                 // device-change thread; the bitmap is a copy, so the icon goes.
                                 image.Freeze();
-                                theIcon.Dispose();
-                                DriveInfo.Image = image;
+                                icon.Dispose();
+                                information.Image = image;
                             }
                         }
                         catch (System.Runtime.InteropServices.COMException)
                         {}
 
-                        result = DriveInfo;
+                        result = information;
                     }
                 }
                 catch (ArgumentNullException)
@@ -140,8 +140,7 @@ namespace Disc2Device.ViewModels
                     {
                         // First throws InvalidOperationException when no drive has this name, so
                         // the catch adds only new drives. A drive already listed is ignored.
-                        DriveInformation element =
-                            (from driveInfo in m_drives
+                        (from driveInfo in m_drives
                              where driveInfo.Name == di.Name
                              select driveInfo).First<DriveInformation>();
                     }
