@@ -22,7 +22,7 @@ namespace Disc2Device
         private readonly object sessionLock = new object();
         private bool _isSingleInstance = true;
         private IntPtr _mainWindowHandle;
-        private readonly string _Disc2DeviceInstanceMutex = "Disc2DeviceInstanceMutex";
+        private readonly string _instanceMutexName = "Disc2DeviceInstanceMutex";
         private readonly ManualResetEvent _startupPassed = new ManualResetEvent(false);
         private Mutex _mutex;
         private bool _startupFailed = false;
@@ -32,7 +32,7 @@ namespace Disc2Device
         {
             // The mutex name includes the user name, so each user can run one copy;
             // _isSingleInstance comes back false when another process already holds this name.
-            _mutex = new Mutex(true, _Disc2DeviceInstanceMutex + "." + Environment.UserName + ".N2017", out _isSingleInstance);
+            _mutex = new Mutex(true, _instanceMutexName + "." + Environment.UserName + ".N2017", out _isSingleInstance);
             // find out D2D window's handle so we can check if the application is running when install other Nero product
             Disc2Device.MainWindow.LoadingCompleted += (sender, e) =>
             {
@@ -207,13 +207,12 @@ namespace Disc2Device
 
                 foreach (var key in dictionary.Keys)
                 {
-                    object keyObj = dictionary[key];
+                    object value = dictionary[key];
                     // Only string values are rewritten, and keys beginning with "Nero.Global" such
                     // as the version text are left as they are.
-                    if ((key is string) && (keyObj is string) && (!Regex.IsMatch((string)key, "^Nero.Global")))
+                    if ((key is string) && (value is string) && (!Regex.IsMatch((string)key, "^Nero.Global")))
                     {
-                        var replaced = ReplacePlaceHolder((string)keyObj);
-                        dictionary[key] = replaced;
+                        dictionary[key] = ReplacePlaceHolder((string)value);
                     }
                 }
             }
@@ -228,10 +227,10 @@ namespace Disc2Device
             // into {0}. For example, "Copy [TITLE_1] to [DEV]" becomes "Copy {1} to {0}". Only a
             // single-digit suffix counts, so "[X_12]" becomes {0}. Lowercase names are never
             // matched.
-            string s2 = placeholderRegexWithPositionalArg.Replace(s, "{$1}");
-            s2 = placeholderRegexWithoutPositionalArg.Replace(s2, "{0}");
+            string result = placeholderRegexWithPositionalArg.Replace(s, "{$1}");
+            result = placeholderRegexWithoutPositionalArg.Replace(result, "{0}");
 
-            return s2;
+            return result;
         }
 
         [HandleProcessCorruptedStateExceptions]

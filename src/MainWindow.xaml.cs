@@ -170,11 +170,11 @@ namespace Disc2Device
             // Only unsaved work asks the user; any answer but Yes keeps the window open.
             if (_disc2DeviceVM != null && _disc2DeviceVM.IsDirty)
             {
-                var changeLostDiaglog = new ChangesLostWindow();
-                changeLostDiaglog.Owner = this;
-                changeLostDiaglog.ShowDialog();
+                var changesLostDialog = new ChangesLostWindow();
+                changesLostDialog.Owner = this;
+                changesLostDialog.ShowDialog();
 
-                if (changeLostDiaglog.DialogResultPredefined != PredefinedButtonId.YesButton)
+                if (changesLostDialog.DialogResultPredefined != PredefinedButtonId.YesButton)
                 {
                     e.Handled = true;
                     closeWindow = false;
@@ -336,9 +336,9 @@ namespace Disc2Device
             {
                 if (IsLoaded)
                 {
-                    var LoadingCompletedEvent = LoadingCompleted;
-                    if (LoadingCompletedEvent != null)
-                        LoadingCompletedEvent(this, e);
+                    var handler = LoadingCompleted;
+                    if (handler != null)
+                        handler(this, e);
                 }
             
             }));
@@ -355,7 +355,7 @@ namespace Disc2Device
 
         private void _volumeDetector_VolumeArrived(object sender, VolumeDetectorEventArgs e)
         {
-            // A new volume is offered as a source only while the wizard is on the welcome page.
+            // A new volume is offered as a source only while the wizard waits for a source.
             if (_disc2DeviceVM.CurrentStep == DiscToDeviceStep.WaitForSource)
             {
                 _disc2DeviceVM.NotifySourceArrival();
@@ -421,12 +421,12 @@ namespace Disc2Device
                                     // buffer that outlives it. The size comes from the common
                                     // header because the full structure varies by type and name
                                     // length.
-                                    DEV_BROADCAST_HEADER volume =
+                                    DEV_BROADCAST_HEADER header =
                                         (DEV_BROADCAST_HEADER)Marshal.PtrToStructure(lParam, typeof(DEV_BROADCAST_HEADER));
-                                    IntPtr _buffer = Marshal.AllocCoTaskMem((int)volume.dbch_size);
-                                    CopyMemory(_buffer, lParam, volume.dbch_size);
+                                    IntPtr buffer = Marshal.AllocCoTaskMem((int)header.dbch_size);
+                                    CopyMemory(buffer, lParam, header.dbch_size);
 
-                                    _disc2DeviceVM.NotifyDeviceArrival(_buffer);
+                                    _disc2DeviceVM.NotifyDeviceArrival(buffer);
                                 }
                                 catch (ArgumentException)
                                 {

@@ -58,7 +58,7 @@ namespace Disc2Device {
                 Infra.SafeCOMCall(delegate {
                     action();
                 });
-            }), new object[0]);
+            }));
         }
 
         /// <summary>
