@@ -25,10 +25,10 @@ namespace Disc2Device.Helper
             /// defaultButton 0 makes the first button the default and 1 the second. Any other value
             /// leaves neither as default.
             /// </summary>
-            public StandardD2DMessageBox(Window Parent, string message, bool showIcon, string buttonTextKey1, PredefinedButtonId id1 = PredefinedButtonId.OkayButton, string buttonTextKey2 = null, PredefinedButtonId id2 = PredefinedButtonId.CancelButton, int defaultButton = 0, bool forError = false)
+            public StandardD2DMessageBox(Window parent, string message, bool showIcon, string buttonTextKey1, PredefinedButtonId id1 = PredefinedButtonId.OkayButton, string buttonTextKey2 = null, PredefinedButtonId id2 = PredefinedButtonId.CancelButton, int defaultButton = 0, bool forError = false)
                 : base(message, forError ? StringLoader.LoadString("idsErr") : StringLoader.LoadString("idsAppName"))
             {
-                Owner = GetParentWindow(Parent);
+                Owner = GetParentWindow(parent);
 
                 if (showIcon)
                 {
@@ -47,7 +47,7 @@ namespace Disc2Device.Helper
                         Name = buttonTextKey1,
                         Tag = id1,
                         Content = StringLoader.LoadString(buttonTextKey1),
-                        IsDefault = defaultButton != 0 ? false : true
+                        IsDefault = defaultButton == 0
                     };
                 }
 
@@ -58,7 +58,7 @@ namespace Disc2Device.Helper
                         Name = buttonTextKey2,
                         Tag = id2,
                         Content = StringLoader.LoadString(buttonTextKey2),
-                        IsDefault = defaultButton == 1 ? true : false
+                        IsDefault = defaultButton == 1
                     };
                 }
 
@@ -80,11 +80,11 @@ namespace Disc2Device.Helper
         /// Uses the given parent, else the main window if it is visible. A hidden main window is
         /// never used as owner, and null is returned instead.
         /// </summary>
-        private static Window GetParentWindow(Window Parent)
+        private static Window GetParentWindow(Window parent)
         {
-            if (Parent != null)
+            if (parent != null)
             {
-                return Parent;
+                return parent;
             }
 
             if (Ellemex.Framework.Wpf.EllemexApplication.CurrentApp.MainWindow != null &&
@@ -99,48 +99,48 @@ namespace Disc2Device.Helper
         /// <summary>
         /// Shows a single Close button and returns nothing, whatever the user does.
         /// </summary>
-        public static void ShowCloseNL(string message, bool showIcon = false, Window Parent = null)
+        public static void ShowCloseNL(string message, bool showIcon = false, Window parent = null)
         {
-            new StandardD2DMessageBox(Parent, message, showIcon, "idsClose").Show();
+            new StandardD2DMessageBox(parent, message, showIcon, "idsClose").Show();
         }
 
-        public static void ShowClose(string messageKey, bool showIcon = false, Window Parent = null)
+        public static void ShowClose(string messageKey, bool showIcon = false, Window parent = null)
         {
-            ShowCloseNL(messageKey.LoadString(), showIcon, Parent);
+            ShowCloseNL(messageKey.LoadString(), showIcon, parent);
         }
 
-        public static void ShowExitProgramNL(string message, bool showIcon = false, Window Parent = null, bool forError = false)
+        public static void ShowExitProgramNL(string message, bool showIcon = false, Window parent = null, bool forError = false)
         {
-            new StandardD2DMessageBox(Parent, message, showIcon, "idsExitProgram", PredefinedButtonId.OkayButton, null, PredefinedButtonId.CancelButton, 0, forError).Show();
+            new StandardD2DMessageBox(parent, message, showIcon, "idsExitProgram", PredefinedButtonId.OkayButton, null, PredefinedButtonId.CancelButton, 0, forError).Show();
         }
 
-        public static void ShowExitProgram(string messageKey, bool showIcon = false, Window Parent = null, bool forError = false)
+        public static void ShowExitProgram(string messageKey, bool showIcon = false, Window parent = null, bool forError = false)
         {
-            ShowExitProgramNL(messageKey.LoadString(), showIcon, Parent, forError);
+            ShowExitProgramNL(messageKey.LoadString(), showIcon, parent, forError);
         }
 
-        public static bool ShowYesNoNL(string message, bool showIcon = false, Window Parent = null)
+        public static bool ShowYesNoNL(string message, bool showIcon = false, Window parent = null)
         {
             // "Yes" is the default button. Any way of closing the box other than Yes returns
             // false.
-            return (new StandardD2DMessageBox(Parent, message, showIcon, "idsYes", PredefinedButtonId.YesButton, "idsNo", PredefinedButtonId.NoButton, 1).Show() == PredefinedButtonId.YesButton);
+            return (new StandardD2DMessageBox(parent, message, showIcon, "idsYes", PredefinedButtonId.YesButton, "idsNo", PredefinedButtonId.NoButton, 1).Show() == PredefinedButtonId.YesButton);
         }
 
-        public static bool ShowYesNo(string messageKey, bool showIcon = false, Window Parent = null)
+        public static bool ShowYesNo(string messageKey, bool showIcon = false, Window parent = null)
         {
-            return ShowYesNoNL(messageKey.LoadString(), showIcon, Parent);
+            return ShowYesNoNL(messageKey.LoadString(), showIcon, parent);
         }
 
-        public static bool ShowTryagainCancelNL(string message, bool showIcon = false, Window Parent = null)
+        public static bool ShowTryagainCancelNL(string message, bool showIcon = false, Window parent = null)
         {
             // "Try again" is mapped to the Yes id and "Cancel" to the No id. True only for "Try
             // again".
-            return (new StandardD2DMessageBox(Parent, message, showIcon, "idsTryAgain", PredefinedButtonId.YesButton, "idsCancel", PredefinedButtonId.NoButton, 0).Show() == PredefinedButtonId.YesButton);
+            return (new StandardD2DMessageBox(parent, message, showIcon, "idsTryAgain", PredefinedButtonId.YesButton, "idsCancel", PredefinedButtonId.NoButton, 0).Show() == PredefinedButtonId.YesButton);
         }
 
-        public static bool ShowTryagainCancel(string messageKey, bool showIcon = false, Window Parent = null)
+        public static bool ShowTryagainCancel(string messageKey, bool showIcon = false, Window parent = null)
         {
-            return ShowTryagainCancelNL(messageKey.LoadString(), showIcon, Parent);
+            return ShowTryagainCancelNL(messageKey.LoadString(), showIcon, parent);
         }
 
         /// <summary>
@@ -154,13 +154,13 @@ namespace Disc2Device.Helper
             // Logs every item between bars so leading and trailing spaces are visible. A null list
             // throws here.
             SimpleLogger.Instance.WriteLine(string.Format("ShowDamagedItemsMB: {0} items", damagedItemDescList.Count), true);
-            DamagedSourceItemMB dmMB = new DamagedSourceItemMB(message, GetParentWindow(parent));
+            DamagedSourceItemMB messageBox = new DamagedSourceItemMB(message, GetParentWindow(parent));
             foreach (string item in damagedItemDescList)
             {
                 SimpleLogger.Instance.WriteLine(string.Format("  |{0}|", item), true);
-                dmMB.AddDamagedItem(item);
+                messageBox.AddDamagedItem(item);
             }
-            dmMB.ShowDialog();
+            messageBox.ShowDialog();
         }
     }
 }

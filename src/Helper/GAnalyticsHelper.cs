@@ -103,7 +103,7 @@ namespace Disc2Device.Helper
                 if (!CanCollectData)
                     return;
 
-                Rectangle ss = Screen.PrimaryScreen.Bounds;
+                Rectangle screenBounds = Screen.PrimaryScreen.Bounds;
                 var startupInfo = new StartupInfo
                 {
                     TrackingId = NeroD2DTrack.TrackingId,
@@ -113,7 +113,7 @@ namespace Disc2Device.Helper
                     AppVersion = appVersion,
                     OneSessionCount = NeroD2DTrack.GetSessionCount(),
                     IntervalInMilliseconds = 100,
-                    Solution = string.Format(CultureInfo.CurrentCulture, "{0}x{1}", ss.Width, ss.Height)
+                    Solution = string.Format(CultureInfo.CurrentCulture, "{0}x{1}", screenBounds.Width, screenBounds.Height)
                 };
                 this._trackerManager.StartAnalyticsTrack(startupInfo);
             }
@@ -254,7 +254,7 @@ namespace Disc2Device.Helper
                 string productName = LicenseHelper.GetProductName();
                 if (!string.IsNullOrEmpty(productName))
                 {
-                    this.TrackCustomData((uint)GAnalyzeCustomDataIndex.ProductType, productName);
+                    this.TrackCustomData(GAnalyzeCustomDataIndex.ProductType, productName);
                 }
                 // The time is updated even when the product name is empty, so an empty name also
                 // waits another 30 days.
@@ -283,8 +283,7 @@ namespace Disc2Device.Helper
             ClientId = disc2DeviceVM.Settings.GAnalyzeSettings.ClientId;
             if (string.IsNullOrEmpty(ClientId))
             {
-                string newClientId = disc2DeviceVM.Settings.GAnalyzeSettings.ClientId = Guid.NewGuid().ToString();
-                ClientId = newClientId;
+                ClientId = disc2DeviceVM.Settings.GAnalyzeSettings.ClientId = Guid.NewGuid().ToString();
             }
             return ClientId;
         }

@@ -18,10 +18,9 @@ namespace Disc2Device.Helper
         /// </summary>
         public static void recalculateWidthOfOtherColumns(ColumnDefinitionCollection collection, double width, int adjustedColumnNo, int columnNo)
         {
-            double width3 = width;
             // Converts pixels to star units through the column's current star/pixel ratio, e.g. 2*
             // shown at 200px with width 50 gives 0.5*.
-            double widthToRemove = (width3 * collection[columnNo].Width.Value / collection[columnNo].ActualWidth);
+            double widthToRemove = (width * collection[columnNo].Width.Value / collection[columnNo].ActualWidth);
 
             if (width < collection[columnNo].ActualWidth - collection[columnNo].MinWidth)
             {
@@ -30,10 +29,10 @@ namespace Disc2Device.Helper
             }
             else
             {
-                double widthToAdd = collection[columnNo].Width.Value;
+                double oldStarWidth = collection[columnNo].Width.Value;
                 collection[columnNo].Width = new GridLength(collection[columnNo].MinWidth * collection[columnNo].Width.Value / collection[columnNo].ActualWidth, GridUnitType.Star);
                 // The adjusted column gains exactly the star units columnNo just lost.
-                collection[adjustedColumnNo].Width = new GridLength(collection[adjustedColumnNo].Width.Value + widthToAdd - collection[columnNo].Width.Value, GridUnitType.Star);
+                collection[adjustedColumnNo].Width = new GridLength(collection[adjustedColumnNo].Width.Value + oldStarWidth - collection[columnNo].Width.Value, GridUnitType.Star);
 
                 try
                 {

@@ -31,11 +31,11 @@ namespace Disc2Device.Helper
         public static string LanguageFromTwoLetterCode(string code)
         {
             string result;
-            string resourceStr = @"idsLNG_" + code.ToUpper();
+            string resourceKey = @"idsLNG_" + code.ToUpper();
 
             try
             {
-                result = (string)System.Windows.Application.Current.FindResource(resourceStr);
+                result = (string)System.Windows.Application.Current.FindResource(resourceKey);
             }
             catch (System.InvalidCastException)
             {

@@ -40,7 +40,7 @@ namespace Disc2Device.Helper
         }
         
         const string usageStatisticsPath = @"Software\Nero\Nero 10\Shared";
-        const string UsageStatisticskey = @"SendUsageStatistics";
+        const string usageStatisticsKey = @"SendUsageStatistics";
         /// <summary>
         /// flag for off on/off data sending
         /// </summary>
@@ -51,7 +51,7 @@ namespace Disc2Device.Helper
             get
             {
                 int value;
-                if (ReadFromRegistry<int>(Registry.LocalMachine, usageStatisticsPath, UsageStatisticskey, out value))
+                if (ReadFromRegistry<int>(Registry.LocalMachine, usageStatisticsPath, usageStatisticsKey, out value))
                 {
                     return value > 0;
                 }

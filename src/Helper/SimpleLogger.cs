@@ -37,7 +37,7 @@ namespace Disc2Device.Helper
         {
             try
             {
-                string logFileDir = Path.Combine(Path.Combine(System.Environment.GetEnvironmentVariable("AppData"), @"Ellemex\Ellemex 2016\Ellemex Disc2Device"));
+                string logFileDir = Path.Combine(System.Environment.GetEnvironmentVariable("AppData"), @"Ellemex\Ellemex 2016\Ellemex Disc2Device");
                 if (!Directory.Exists(logFileDir))
                 {
                     Directory.CreateDirectory(logFileDir);

@@ -37,9 +37,9 @@ namespace Disc2Device.Helper
         /// Checks against file-name characters, so '\' and '/' fail. Use it for a single name, not
         /// a full path.
         /// </summary>
-        public static bool CheckValidFileSystemName(string path)
+        public static bool CheckValidFileSystemName(string name)
         {
-            if (String.IsNullOrEmpty(path))
+            if (String.IsNullOrEmpty(name))
             {
                 return false;
             }
@@ -47,7 +47,7 @@ namespace Disc2Device.Helper
             char[] invalidFileChars = Path.GetInvalidFileNameChars();
             foreach (char c in invalidFileChars)
             {
-                if (path.Contains(c))
+                if (name.Contains(c))
                 {
                     return false;
                 }
@@ -73,12 +73,12 @@ namespace Disc2Device.Helper
                     if (appInfo != null)
                     {
                         //Make sure that the application really exists on disk
-                        string editorPath = appInfo.InstallationPath;
+                        string installationPath = appInfo.InstallationPath;
                         // A registered path can outlive an uninstall, so the file is checked as
                         // well.
-                        if (File.Exists(editorPath))
+                        if (File.Exists(installationPath))
                         {
-                            return editorPath;
+                            return installationPath;
                         }
                     }
                 }

@@ -76,10 +76,10 @@ namespace Disc2Device.Helper
                     return false;
                 }
 
-                DEV_BROADCAST_VOLUME dbch_volume = (DEV_BROADCAST_VOLUME)Marshal.PtrToStructure(lParam, typeof(DEV_BROADCAST_VOLUME));
+                DEV_BROADCAST_VOLUME volume = (DEV_BROADCAST_VOLUME)Marshal.PtrToStructure(lParam, typeof(DEV_BROADCAST_VOLUME));
                 // Only volumes with media, such as inserted discs, raise events; volumes without
                 // the flag are ignored.
-                if ((dbch_volume.dbcv_flags & DBTF_MEDIA) == 0)
+                if ((volume.dbcv_flags & DBTF_MEDIA) == 0)
                 {
                     //only notify type of media volumes -based events
                     return false;
@@ -91,7 +91,7 @@ namespace Disc2Device.Helper
                 // 0x14 gives C:\ and E:\.
                 for (int i = 0; i < 32; i++)
                 {
-                    if ((dbch_volume.dbcv_unitmask & 1) != 0)
+                    if ((volume.dbcv_unitmask & 1) != 0)
                     {
                         char driveLetter = (char)(DriveFirstLetter + i);
                         string path = string.Format(@"{0}:\", driveLetter);
@@ -99,7 +99,7 @@ namespace Disc2Device.Helper
                         handled = true;
                     }
 
-                    dbch_volume.dbcv_unitmask >>= 1;
+                    volume.dbcv_unitmask >>= 1;
                 }
             }
             catch (ArgumentException)

@@ -164,12 +164,12 @@ namespace Disc2Device.Helper
             settings.Indent = true;
             settings.IndentChars = "\t";
 
-            string xmlPath = Path.GetDirectoryName(fullPath);
-            if (!string.IsNullOrEmpty(xmlPath) && !Directory.Exists(xmlPath))
+            string directory = Path.GetDirectoryName(fullPath);
+            if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
             {
                 try
                 {
-                    Directory.CreateDirectory(xmlPath);
+                    Directory.CreateDirectory(directory);
                 }
                 catch (System.Exception)
                 {
@@ -188,27 +188,27 @@ namespace Disc2Device.Helper
         /// Returns null when the value equals the default. XElement constructors ignore null
         /// content, so the attribute is then left out.
         /// </summary>
-        public static XAttribute CreateAttribute(string name, object attribute, object defaultValue = null)
+        public static XAttribute CreateAttribute(string name, object value, object defaultValue = null)
         {
-            if (object.Equals(attribute, defaultValue))
+            if (object.Equals(value, defaultValue))
             {
                 return null;
             }
 
-            return new XAttribute(name, attribute);
+            return new XAttribute(name, value);
         }
 
         /// <summary>
         /// Null and empty strings both leave the attribute out.
         /// </summary>
-        public static XAttribute CreateStringAttribute(string name, string attribute)
+        public static XAttribute CreateStringAttribute(string name, string value)
         {
-            if (string.IsNullOrEmpty(attribute))
+            if (string.IsNullOrEmpty(value))
             {
                 return null;
             }
 
-            return new XAttribute(name, attribute);
+            return new XAttribute(name, value);
         }
     }
 }
