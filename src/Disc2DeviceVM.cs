@@ -293,12 +293,12 @@ namespace Disc2Device
                     SourceType == D2DCOM.SourceType.AVCHDVideo)
                 {
                     AggregateSourceItemVM[] titles = GetSourceItems<AggregateSourceItemVM>().ToArray();
-                    string[] uniqueLanguages = titles.SelectMany(a => a.AudioTracks, (a, b) => b.Title).Distinct().ToArray();
+                    string[] uniqueLanguages = titles.SelectMany(title => title.AudioTracks, (title, track) => track.Title).Distinct().ToArray();
 
                     return new ObservableCollection<LanguageItemVM>(
                         uniqueLanguages.Select(language =>
                         {
-                            int checkedTitleCount = titles.Count(t => t.AudioTracks.Any(a => a.IsChecked && a.Title == language));
+                            int checkedTitleCount = titles.Count(t => t.AudioTracks.Any(track => track.IsChecked && track.Title == language));
                             bool? isChecked = null;
                             if (checkedTitleCount == 0)
                             {
@@ -339,7 +339,7 @@ namespace Disc2Device
                     SourceType == D2DCOM.SourceType.BDVideo ||
                     SourceType == D2DCOM.SourceType.AVCHDVideo)
                 {
-                    string[] languages = GetSourceItems<AggregateSourceItemVM>().ToArray().SelectMany(a => a.AudioTracks, (a, b) => new { a, b }).Where(a => a.b.IsChecked).Select(a => a.b.Title).Distinct().ToArray();
+                    string[] languages = GetSourceItems<AggregateSourceItemVM>().ToArray().SelectMany(title => title.AudioTracks, (title, track) => new { title, track }).Where(pair => pair.track.IsChecked).Select(pair => pair.track.Title).Distinct().ToArray();
                     if (languages.Length == 1)
                     {
                         MultipleLanguagesSelected = false;
@@ -374,7 +374,7 @@ namespace Disc2Device
                 if (SourceItems.Count > 0)
                 {
                     int selectedCount = SourceItems.Where(i => i.IsSelected).Count();
-                    HasSelectedItems = selectedCount > 0 ? true : false;
+                    HasSelectedItems = selectedCount > 0;
                     if (selectedCount == 0)
                     {
                         return false;
@@ -395,7 +395,7 @@ namespace Disc2Device
                 _skipSourceItemSelectNotification = true;
 
                 // Update child items state.
-                bool isChecked = value.HasValue && value == true ? true : false;
+                bool isChecked = value == true;
                 foreach (SourceItemVM child in SourceItems)
                 {
                     child.IsSelected = isChecked;
@@ -443,22 +443,22 @@ namespace Disc2Device
                 // the setter writes it to every selected track.
                 if (SourceType == D2DCOM.SourceType.AudioCD)
                 {
-                    AudioCDSourceItemVM audioCD = GetSourceItems<AudioCDSourceItemVM>().FirstOrDefault();
-                    if (audioCD == null)
+                    AudioCDSourceItemVM track = GetSourceItems<AudioCDSourceItemVM>().FirstOrDefault();
+                    if (track == null)
                     {
                         return StringLoader.LoadString("idsUnknownArtist");
                     }
 
-                    return audioCD.AlbumArtist;
+                    return track.AlbumArtist;
                 }
 
                 return string.Empty;
             }
             set
             {
-                foreach (var audioCD in GetSourceItems<AudioCDSourceItemVM>())
+                foreach (var track in GetSourceItems<AudioCDSourceItemVM>())
                 {
-                    audioCD.AlbumArtist = value;
+                    track.AlbumArtist = value;
                 }
             }
         }
@@ -860,12 +860,12 @@ namespace Disc2Device
             } 
         }
 
-        bool _IsGracenoteProcessing = false;
+        bool _isGracenoteProcessing = false;
         bool IsGracenoteProcessing 
         { 
             get
             {
-                return _IsGracenoteProcessing;
+                return _isGracenoteProcessing;
             }
             set
             {
@@ -920,7 +920,7 @@ namespace Disc2Device
                 }
 
                 // Stored last, so the timer handler reads the value this setter finished with.
-                _IsGracenoteProcessing = value;
+                _isGracenoteProcessing = value;
             }
         }
         /// <summary>
@@ -1166,7 +1166,7 @@ namespace Disc2Device
             _advertisingSession = new AdvertisingSessionWrapper(Ellemex.License.EllemexAdverSessionMode.ShowIfAvailable);
             _progressShowsError = false;
             _progressState = TaskbarItemProgressState.None;
-            _IsGracenoteProcessing = false;                
+            _isGracenoteProcessing = false;                
         }
 
         /// <summary>
@@ -1368,14 +1368,12 @@ namespace Disc2Device
                         if (SourceType == SourceType.AudioCD)
                         {
                             GAnalyticsHelper.Instance.TrackEvent("Level 3", "Rip disc to audio to removable device", "Rip disc to removable device", "Start screen");
-                            String str = String.Format("Rip disc to audio to removable device {0}", displayName);
-                            GAnalyticsHelper.Instance.TrackEvent("Level 4", str, "Rip disc to audio to removable device", "Start screen");
+                            GAnalyticsHelper.Instance.TrackEvent("Level 4", String.Format("Rip disc to audio to removable device {0}", displayName), "Rip disc to audio to removable device", "Start screen");
                         }
                         else
                         {
                             GAnalyticsHelper.Instance.TrackEvent("Level 3", "Rip disc to video to removable device", "Rip disc to removable device", "Start screen");
-                            String str = String.Format("Rip disc to video to removable device {0}", displayName);
-                            GAnalyticsHelper.Instance.TrackEvent("Level 4", str, "Rip disc to video to removable device", "Start screen");
+                            GAnalyticsHelper.Instance.TrackEvent("Level 4", String.Format("Rip disc to video to removable device {0}", displayName), "Rip disc to video to removable device", "Start screen");
                         }
                     }
                 }
@@ -1486,11 +1484,11 @@ namespace Disc2Device
         /// Type and flag are stored before the event is set, so DetectSource sees both once its
         /// WaitOne returns.
         /// </summary>
-        void OnSourceDetected(D2DCOM.SourceType type, int flag)
+        void OnSourceDetected(D2DCOM.SourceType type, int flags)
         {
-            SimpleLogger.Instance.WriteLine(String.Format("= OnSourceDetected - Type: {0}, Flag: {1}.", type, flag));
+            SimpleLogger.Instance.WriteLine(String.Format("= OnSourceDetected - Type: {0}, Flag: {1}.", type, flags));
             SourceType = type;
-            _sourceFlag = flag;            
+            _sourceFlag = flags;            
             waitForSourceReady.Set();
         }
 
@@ -1503,17 +1501,17 @@ namespace Disc2Device
         {
             if (needShowDialog && SourceItems != null && SourceItems.Count > 0)
             {
-                bool AudioCDOnly = true;
+                bool noSupportedAudio = true;
                 foreach (var item in SourceItems)
                 {
                     if (!item.IsOnlyHDAudio && !item.IsOnlyUnknowAudio)
                     {
-                        AudioCDOnly = false;
+                        noSupportedAudio = false;
                         break;
                     }
                 }
 
-                if (AudioCDOnly)
+                if (noSupportedAudio)
                 {
                     needShowDialog = false;
 
@@ -1966,7 +1964,7 @@ namespace Disc2Device
 
         void OnMetadataArrival()
         {
-            SimpleLogger.Instance.WriteLine(String.Format("= OnMetadataArrival."));
+            SimpleLogger.Instance.WriteLine("= OnMetadataArrival.");
             Dispatcher.Invoke((Action)(delegate
                 {
                     _useGraceNoteData = true;
@@ -1995,8 +1993,7 @@ namespace Disc2Device
                     }
                     else
                     {
-                        GracenoteVM vm = new GracenoteVM(matches);
-                        ShowGraceNoteMatches(vm);
+                        ShowGraceNoteMatches(new GracenoteVM(matches));
                     }
                 }));            
         }
@@ -2042,11 +2039,11 @@ namespace Disc2Device
                 {
                     Dispatcher.Invoke((Action)delegate()
                     {
-                        foreach (Object recentTarget in AllDestDevices)
+                        foreach (Object listedTarget in AllDestDevices)
                         {
-                            if (recentTarget is D2DTarget)
+                            if (listedTarget is D2DTarget)
                             {
-                                D2DTarget storedTarget = recentTarget as D2DTarget;
+                                D2DTarget storedTarget = listedTarget as D2DTarget;
                                 if (Infra.SafeCOMCall(0, delegate()
                                 {
                                     return storedTarget.UniqueId;
@@ -2175,11 +2172,11 @@ namespace Disc2Device
             int i = 0;
             for (i = 0; i < collection.Count; i++)
             {
-                D2DTarget recentTarget = collection[i] as D2DTarget;
-                if (recentTarget == null ||
-                    (target.TargetType == recentTarget.TargetType &&
-                        target.UniqueId < recentTarget.UniqueId) ||
-                    target.TargetType < recentTarget.TargetType)
+                D2DTarget listedTarget = collection[i] as D2DTarget;
+                if (listedTarget == null ||
+                    (target.TargetType == listedTarget.TargetType &&
+                        target.UniqueId < listedTarget.UniqueId) ||
+                    target.TargetType < listedTarget.TargetType)
                 {
                     break;
                 }
@@ -2288,12 +2285,12 @@ namespace Disc2Device
 
             foreach (AggregateSourceItemVM title in GetSourceItems<AggregateSourceItemVM>())
             {
-                foreach (AudioSourceItemVM t in title.AudioTracks)
+                foreach (AudioSourceItemVM track in title.AudioTracks)
                 {
-                    if (t.Title == language.Title)
+                    if (track.Title == language.Title)
                     {
                         // A mixed (null) state unchecks the matching tracks.
-                        t.IsChecked = (language.IsChecked == true ? true : false);
+                        track.IsChecked = language.IsChecked == true;
                     }
                 }
             }
@@ -2570,11 +2567,11 @@ namespace Disc2Device
                 {
                     foreach (int targetId in Settings.RecentDestDevicesSettings.RecentDestDevicesUniqueIDs.Reverse<int>())
                     {
-                        foreach (Object recentTarget in AllDestDevices)
+                        foreach (Object listedTarget in AllDestDevices)
                         {
-                            if (recentTarget is D2DTarget)
+                            if (listedTarget is D2DTarget)
                             {
-                                D2DTarget storedTarget = recentTarget as D2DTarget;
+                                D2DTarget storedTarget = listedTarget as D2DTarget;
                                 if (targetId == storedTarget.UniqueId)
                                 {
                                     InsertTargetDeviceToCollection(storedTarget, RecentDestDevices);

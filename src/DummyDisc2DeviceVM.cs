@@ -276,7 +276,7 @@ namespace Disc2Device
 
         #endregion
 
-        #region IDissposable
+        #region IDisposable
 
         // The destructor will be called when the last references to an object get lost.
         // (A finalizer serves as a safety net if the cooperative disposal protocol doesn't get invoked.)
