@@ -25,8 +25,8 @@ namespace Disc2Device.Controls
             // Return takes the typed path and drops focus; Escape first undoes the edit and then drops focus.
             if (e.Key == Key.Return)
             {
-                DependencyProperty text = sender is TextBox ? TextBox.TextProperty : RestrictedRootPathTextBox.TextProperty;
-                BindingOperations.GetBindingExpression((DependencyObject)sender, text)?.UpdateSource();
+                DependencyProperty textProperty = sender is TextBox ? TextBox.TextProperty : RestrictedRootPathTextBox.TextProperty;
+                BindingOperations.GetBindingExpression((DependencyObject)sender, textProperty)?.UpdateSource();
                 Keyboard.ClearFocus();
             }
             else if (e.Key == Key.Escape)

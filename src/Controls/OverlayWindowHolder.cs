@@ -82,12 +82,12 @@ namespace Disc2Device.Controls
                 // The holder may have unloaded, and let its overlay go, before this runs.
                 if (source == null || Overlay == null)
                     return;
-                Point render = PointToScreen(new Point(0, 0));
+                Point screenOrigin = PointToScreen(new Point(0, 0));
                 Rect bounds = new Rect();
                 bounds.Height = ActualHeight * dpiY / 96;
                 bounds.Width = ActualWidth * dpiX / 96;
-                bounds.Y = render.Y * source.CompositionTarget.TransformFromDevice.M22 * dpiY / 96;
-                bounds.X = render.X * source.CompositionTarget.TransformFromDevice.M11 * dpiX / 96;
+                bounds.Y = screenOrigin.Y * source.CompositionTarget.TransformFromDevice.M22 * dpiY / 96;
+                bounds.X = screenOrigin.X * source.CompositionTarget.TransformFromDevice.M11 * dpiX / 96;
                 NativeMethods.SetWindowPos(
                     ((HwndSource)PresentationSource.FromDependencyObject(Overlay)).Handle, 
                     IntPtr.Zero,

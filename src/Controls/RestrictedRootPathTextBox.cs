@@ -117,8 +117,7 @@ namespace Disc2Device.Controls
             {
                 if (!rrpt._ignoreTextHasChanged)
                 {
-                    string text = e.NewValue as string;
-                    rrpt.SetInlineText(rrpt.RestrictedPath, text);
+                    rrpt.SetInlineText(rrpt.RestrictedPath, e.NewValue as string);
                 }
             }
         }

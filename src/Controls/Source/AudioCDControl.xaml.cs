@@ -101,7 +101,6 @@ namespace Disc2Device.Controls.Source
 
             if (source.SourceItems == null) return;
 
-            var longestString = string.Empty;
             FormattedText formattedText = null;
             double newWidth = 0;
 
@@ -378,9 +377,7 @@ namespace Disc2Device.Controls.Source
                 var lbi = listViewControl.ItemContainerGenerator.ContainerFromItem(listViewControl.SelectedItem) as ListBoxItem;
                 if (lbi != null)
                 {
-                    var tb = lbi.FindChild<TextBlock>("TitleBlock") as TextBlock;
-
-                    TextBlock_MouseLeftButtonDown(tb, null);
+                    TextBlock_MouseLeftButtonDown(lbi.FindChild<TextBlock>("TitleBlock"), null);
                 }
             }
             else if (e.Key == Key.Return && listViewControl.SelectedItem != null)
@@ -428,8 +425,8 @@ namespace Disc2Device.Controls.Source
                 // Turns the pixel growth into star units at the title column's current
                 // pixels-per-star rate. For example, weight 4 at 200 px with 100 px of growth adds
                 // 4 * 100 / 200 = 2, giving 6. Shrinking leaves all weights unchanged.
-                var widthToTakeFromTitle = HeaderGrid.ColumnDefinitions[1].Width.Value * change / HeaderGrid.ColumnDefinitions[1].ActualWidth;
-                var newTitleWidth = widthToTakeFromTitle + HeaderGrid.ColumnDefinitions[1].Width.Value;
+                var titleStarGrowth = HeaderGrid.ColumnDefinitions[1].Width.Value * change / HeaderGrid.ColumnDefinitions[1].ActualWidth;
+                var newTitleWidth = titleStarGrowth + HeaderGrid.ColumnDefinitions[1].Width.Value;
                 HeaderGrid.ColumnDefinitions[1].Width = new GridLength(newTitleWidth, GridUnitType.Star);
 
                 (this.DataContext as Disc2DeviceVM).Settings.AudioColumnsSettings.TitleColumnWidth = newTitleWidth;
@@ -479,28 +476,28 @@ namespace Disc2Device.Controls.Source
                         sortedList = ((this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.
                                                 Where(i => i is SourceItemVM).
                                                 OrderByDescending(o => (o as AudioCDSourceItemVM).ItemNo).
-                                                Select(o => o as object)).ToList();
+                                                Select(o => o)).ToList();
                         break;
 
                     case "Title":
                         sortedList = ((this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.
                                                 Where(i => i is SourceItemVM).
                                                 OrderByDescending(o => (o as AudioCDSourceItemVM).Title).
-                                                Select(o => o as object)).ToList();
+                                                Select(o => o)).ToList();
                         break;
 
                     case "Artist":
                         sortedList = ((this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.
                                                 Where(i => i is SourceItemVM).
                                                 OrderByDescending(o => (o as AudioCDSourceItemVM).Artist).
-                                                Select(o => o as object)).ToList();
+                                                Select(o => o)).ToList();
                         break;
 
                     case "Duration":
                         sortedList = ((this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.
                                                 Where(i => i is SourceItemVM).
                                                 OrderByDescending(o => (o as AudioCDSourceItemVM).Duration).
-                                                Select(o => o as object)).ToList();
+                                                Select(o => o)).ToList();
                         break;
                 }
 
@@ -514,28 +511,28 @@ namespace Disc2Device.Controls.Source
                         sortedList = ((this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.
                                                 Where(i => i is SourceItemVM).
                                                 OrderBy(o => (o as AudioCDSourceItemVM).ItemNo).
-                                                Select(o => o as object)).ToList();
+                                                Select(o => o)).ToList();
                         break;
 
                     case "Title":
                         sortedList = ((this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.
                                                 Where(i => i is SourceItemVM).
                                                 OrderBy(o => (o as AudioCDSourceItemVM).Title).
-                                                Select(o => o as object)).ToList();
+                                                Select(o => o)).ToList();
                         break;
 
                     case "Artist":
                         sortedList = ((this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.
                                                 Where(i => i is SourceItemVM).
                                                 OrderBy(o => (o as AudioCDSourceItemVM).Artist).
-                                                Select(o => o as object)).ToList();
+                                                Select(o => o)).ToList();
                         break;
 
                     case "Duration":
                         sortedList = ((this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.
                                                 Where(i => i is SourceItemVM).
                                                 OrderBy(o => (o as AudioCDSourceItemVM).Duration).
-                                                Select(o => o as object)).ToList();
+                                                Select(o => o)).ToList();
                         break;
                 }
 

@@ -136,7 +136,7 @@ namespace Disc2Device.Controls.Source
 
             string largerStr = "";
             FormattedText ft1 = null, ft2 = null;
-            double Max = 0;
+            double newWidth = 0;
             GridSplitter splt = sender as GridSplitter;
 
             switch (splt.Name)
@@ -167,18 +167,18 @@ namespace Disc2Device.Controls.Source
                                         Foreground);
                     // The column must fit whichever is wider: the widest item title plus 63, or
                     // the bold root name plus 38. Example: a 200 px title gives 263 and a 210 px
-                    // root name gives 248, so Max is 263.
+                    // root name gives 248, so newWidth is 263.
                     if (38 + ft2.WidthIncludingTrailingWhitespace < 63 + ft1.WidthIncludingTrailingWhitespace)
-                        Max = 63 + System.Math.Ceiling(ft1.WidthIncludingTrailingWhitespace);
+                        newWidth = 63 + System.Math.Ceiling(ft1.WidthIncludingTrailingWhitespace);
                     else
-                        Max = 38 + System.Math.Ceiling(ft2.WidthIncludingTrailingWhitespace);
+                        newWidth = 38 + System.Math.Ceiling(ft2.WidthIncludingTrailingWhitespace);
 
                     // Skips the resize when the column is already wider than needed by 3 px or
-                    // less. Example: Max 260 and actual 262 returns here. A column that is too
-                    // narrow, or more than 3 px too wide, is set to Max.
-                    if (Max < HeaderGrid.ColumnDefinitions[0].ActualWidth && HeaderGrid.ColumnDefinitions[0].ActualWidth - Max <= 3)
+                    // less. Example: newWidth 260 and actual 262 returns here. A column that is too
+                    // narrow, or more than 3 px too wide, is set to newWidth.
+                    if (newWidth < HeaderGrid.ColumnDefinitions[0].ActualWidth && HeaderGrid.ColumnDefinitions[0].ActualWidth - newWidth <= 3)
                         return;
-                    HeaderColumnResizing.AdjustColumnWidth(HeaderGrid.ColumnDefinitions, 0, Max);
+                    HeaderColumnResizing.AdjustColumnWidth(HeaderGrid.ColumnDefinitions, 0, newWidth);
 
                     // Resizing one column takes space from its right neighbour, so both widths are
                     // saved.
@@ -212,13 +212,13 @@ namespace Disc2Device.Controls.Source
                     // Duration uses the wider of the widest item duration and the bold total
                     // duration, plus 20. Example: 58 px and 61 px give 20 + 61 = 81.
                     if (ft2.WidthIncludingTrailingWhitespace < ft1.WidthIncludingTrailingWhitespace)
-                        Max = 20 + System.Math.Ceiling(ft1.WidthIncludingTrailingWhitespace);
+                        newWidth = 20 + System.Math.Ceiling(ft1.WidthIncludingTrailingWhitespace);
                     else
-                        Max = 20 + System.Math.Ceiling(ft2.WidthIncludingTrailingWhitespace);
+                        newWidth = 20 + System.Math.Ceiling(ft2.WidthIncludingTrailingWhitespace);
 
-                    if (Max < HeaderGrid.ColumnDefinitions[1].ActualWidth && HeaderGrid.ColumnDefinitions[1].ActualWidth - Max <= 3)
+                    if (newWidth < HeaderGrid.ColumnDefinitions[1].ActualWidth && HeaderGrid.ColumnDefinitions[1].ActualWidth - newWidth <= 3)
                         return;
-                    HeaderColumnResizing.AdjustColumnWidth(HeaderGrid.ColumnDefinitions, 1, Max);
+                    HeaderColumnResizing.AdjustColumnWidth(HeaderGrid.ColumnDefinitions, 1, newWidth);
 
                     // The duration splitter moves the duration and languages columns, so both are
                     // saved.
@@ -410,7 +410,7 @@ namespace Disc2Device.Controls.Source
         {
             // Finds the row under the click, even when the click lands on a child element of the
             // row.
-            ListBoxItem item = ItemsControl.ContainerFromElement((ItemsControl)listViewControl,
+            ListBoxItem item = ItemsControl.ContainerFromElement(listViewControl,
                                e.OriginalSource as DependencyObject) as ListBoxItem;
             if (item != null)
             {
@@ -554,11 +554,11 @@ namespace Disc2Device.Controls.Source
         /// <param name="e"></param>
         private void DVD_BDControl_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            RowDefinition _rowSourceList = MainGrid.RowDefinitions[1];
+            RowDefinition sourceListRow = MainGrid.RowDefinitions[1];
             // This is how far the grid overflows its parent, minus the height the list row can
             // still give up above its MinHeight. Example: grid 700, parent 650, list row 300 with
             // min 280 gives 50 - 20 = 30.
-            double heightPressure = MainGrid.ActualHeight - (MainGrid.Parent as FrameworkElement).ActualHeight - (_rowSourceList.ActualHeight - _rowSourceList.MinHeight);
+            double heightPressure = MainGrid.ActualHeight - (MainGrid.Parent as FrameworkElement).ActualHeight - (sourceListRow.ActualHeight - sourceListRow.MinHeight);
             if (heightPressure > 0)
             {
                 // The bottom row takes the overflow, but only while its height stays positive.
@@ -578,10 +578,10 @@ namespace Disc2Device.Controls.Source
                 // Scales the star value by how much the control grew relative to the column's
                 // current pixel width. Example: star 2, actual 200 px, grown by 50 px gives 2 * 50
                 // / 200 + 2 = 2.5. The columns are left as they are when the control shrinks.
-                var TargetWidth = HeaderGrid.ColumnDefinitions[0].Width.Value * gapWidth / HeaderGrid.ColumnDefinitions[0].ActualWidth + HeaderGrid.ColumnDefinitions[0].Width.Value;
-                HeaderGrid.ColumnDefinitions[0].Width = new GridLength(TargetWidth, GridUnitType.Star);
+                var newTitleWidth = HeaderGrid.ColumnDefinitions[0].Width.Value * gapWidth / HeaderGrid.ColumnDefinitions[0].ActualWidth + HeaderGrid.ColumnDefinitions[0].Width.Value;
+                HeaderGrid.ColumnDefinitions[0].Width = new GridLength(newTitleWidth, GridUnitType.Star);
 
-                (this.DataContext as Disc2DeviceVM).Settings.VideoColumnsSettings.TitleColumnWidth = TargetWidth;
+                (this.DataContext as Disc2DeviceVM).Settings.VideoColumnsSettings.TitleColumnWidth = newTitleWidth;
             }
         }
 
@@ -645,19 +645,19 @@ namespace Disc2Device.Controls.Source
                 sortedByDescending = false;
                 sortProperty = (sender as System.Windows.Controls.Primitives.ToggleButton).Tag.ToString();
             }
-            List<object> temp = null;
+            List<object> sortedList = null;
             if (sortedByDescending)
             {
                 switch (sortProperty)
                 {
                     case "Title":
-                        temp = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderByDescending(o => (o as AggregateSourceItemVM).Title).Select(o => o).ToList();
+                        sortedList = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderByDescending(o => (o as AggregateSourceItemVM).Title).Select(o => o).ToList();
                         break;
                     case "Duration":
-                        temp = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderByDescending(o => (o as AggregateSourceItemVM).Duration).Select(o => o).ToList();
+                        sortedList = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderByDescending(o => (o as AggregateSourceItemVM).Duration).Select(o => o).ToList();
                         break;
                     case "SelectedLanguages":
-                        temp = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderByDescending(o => (o as AggregateSourceItemVM).Languages).Select(o => o).ToList();
+                        sortedList = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderByDescending(o => (o as AggregateSourceItemVM).Languages).Select(o => o).ToList();
                         break;
                 }
                 sortedByDescending = false;
@@ -667,22 +667,22 @@ namespace Disc2Device.Controls.Source
                 switch (sortProperty)
                 {
                     case "Title":
-                        temp = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderBy(o => (o as AggregateSourceItemVM).Title).Select(o => o).ToList();
+                        sortedList = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderBy(o => (o as AggregateSourceItemVM).Title).Select(o => o).ToList();
                         break;
                     case "Duration":
-                        temp = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderBy(o => (o as AggregateSourceItemVM).Duration).Select(o => o).ToList();
+                        sortedList = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderBy(o => (o as AggregateSourceItemVM).Duration).Select(o => o).ToList();
                         break;
                     case "SelectedLanguages":
-                        temp = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderBy(o => (o as AggregateSourceItemVM).Languages).Select(o => o).ToList();
+                        sortedList = (this.DataContext as Disc2DeviceVM).SourceItemsWithRoot.Where(i => i is SourceItemVM).OrderBy(o => (o as AggregateSourceItemVM).Languages).Select(o => o).ToList();
                         break;
                 }
                 sortedByDescending = true;
             }
             // The root view model is put back at index 0, so it stays first whatever the order.
-            temp.Insert(0, (this.DataContext as Disc2DeviceVM));
+            sortedList.Insert(0, (this.DataContext as Disc2DeviceVM));
             // Replaces ItemsSource with a new list, so the order does not follow later changes to
             // the view model's collection.
-            listViewControl.ItemsSource = temp;
+            listViewControl.ItemsSource = sortedList;
            
 
         }

@@ -23,7 +23,7 @@ namespace Disc2Device.Controls.Source {
         /// Takes effect only when the splitter is a direct child of a Grid; otherwise the drag runs
         /// without a cap.
         /// </summary>
-        private void OnDragStarted(System.Windows.Controls.Primitives.DragStartedEventArgs sender) {
+        private void OnDragStarted(System.Windows.Controls.Primitives.DragStartedEventArgs e) {
             System.Windows.Controls.Grid grid = this.Parent as System.Windows.Controls.Grid;
             if (grid == null) {
                 return;
@@ -42,7 +42,7 @@ namespace Disc2Device.Controls.Source {
             row2.MaxHeight = maxHeight;
         }
 
-        private void OnDragCompleted(System.Windows.Controls.Primitives.DragCompletedEventArgs sender) {
+        private void OnDragCompleted(System.Windows.Controls.Primitives.DragCompletedEventArgs e) {
             // Restores the saved limit; a drag that started outside a Grid set no row2 and no cap.
             if (row2 == null) {
                 return;
